@@ -29,7 +29,7 @@ public sealed class CoreEntry : ICore
             ReadToken);
         runtime.Start();
         _runtime = runtime;
-        host.Log(LogLevel.Info, $"core started (loader {host.LoaderVersion})", null);
+        host.Log(LogLevel.Information, $"core started (loader {host.LoaderVersion})", null);
     }
 
     public void Stop()

@@ -445,7 +445,7 @@ namespace Velnoren.Iiko.Core
                     _pricesSent = key;
                 }
                 _channel.Publish("till.prices", new { items = snapshot }, "prices");
-                _host.Log(LogLevel.Info, $"till prices sent: {snapshot.Count}");
+                _host.Log(LogLevel.Information, $"till prices sent: {snapshot.Count}");
             }
             catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
             catch (Exception e) { _host.Log(LogLevel.Error, "till prices read failed", e); }
@@ -472,7 +472,7 @@ namespace Velnoren.Iiko.Core
                     _modifiersSent = key;
                 }
                 _channel.Publish("till.modifiers", new { items = schemes }, "modifiers");
-                _host.Log(LogLevel.Info, $"till modifier schemes sent: {schemes.Count}");
+                _host.Log(LogLevel.Information, $"till modifier schemes sent: {schemes.Count}");
             }
             catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
             catch (Exception e) { _host.Log(LogLevel.Error, "till modifier schemes read failed", e); }
@@ -505,7 +505,7 @@ namespace Velnoren.Iiko.Core
                 }
                 _channel.Publish("till.dictionaries", dict, "dictionaries");
                 var more = dict.Tables == null ? "" : $", {dict.Tables.Count} tables";
-                _host.Log(LogLevel.Info, $"till dictionaries sent: {dict.PaymentTypes.Count} payment types, {dict.OrderTypes.Count} order types{more}");
+                _host.Log(LogLevel.Information, $"till dictionaries sent: {dict.PaymentTypes.Count} payment types, {dict.OrderTypes.Count} order types{more}");
             }
             catch (Exception e) { _host.Log(LogLevel.Error, "till dictionaries read failed", e); }
         }
@@ -586,7 +586,7 @@ namespace Velnoren.Iiko.Core
                         RefreshDictionaries(); // the publish reads the sitting tables only while requested
                     UpdateWaiter();
                     // The cashier PIN itself is never logged, only whether one is set.
-                    _host.Log(LogLevel.Info, $"settings updated: showHoldsOnTill={_settings.ShowHoldsOnTill}, loyaltyOrders={_settings.LoyaltyOrders}, bonus discount type={_settings.LoyaltyDiscountTypeId?.ToString() ?? "none"}, offers={_settings.LoyaltyOffers}, offer discount type={_settings.LoyaltyOfferDiscountTypeId?.ToString() ?? "none"}, receipts={_settings.Receipts}, receipt cashier={_settings.ReceiptCashier}, guestOrders={_settings.GuestOrders}, kitchenOrders={_settings.KitchenOrders}, dictionaryTables={_settings.DictionaryTables}, waiter={_settings.WaiterEnabled}, waiter benefits={_settings.WaiterBenefits}, cashier pin={(string.IsNullOrEmpty(_settings.CashierPin) ? "none" : "set")}");
+                    _host.Log(LogLevel.Information, $"settings updated: showHoldsOnTill={_settings.ShowHoldsOnTill}, loyaltyOrders={_settings.LoyaltyOrders}, bonus discount type={_settings.LoyaltyDiscountTypeId?.ToString() ?? "none"}, offers={_settings.LoyaltyOffers}, offer discount type={_settings.LoyaltyOfferDiscountTypeId?.ToString() ?? "none"}, receipts={_settings.Receipts}, receipt cashier={_settings.ReceiptCashier}, guestOrders={_settings.GuestOrders}, kitchenOrders={_settings.KitchenOrders}, dictionaryTables={_settings.DictionaryTables}, waiter={_settings.WaiterEnabled}, waiter benefits={_settings.WaiterBenefits}, cashier pin={(string.IsNullOrEmpty(_settings.CashierPin) ? "none" : "set")}");
                     return Done(new { });
                 }
                 case "waiter.auth":
@@ -647,13 +647,13 @@ namespace Velnoren.Iiko.Core
                 if (enabled && _waiterButton == null)
                 {
                     _waiterButton = _till.AddPluginsMenuButton("Привязать официанта", _pairing.OnClick);
-                    _host.Log(LogLevel.Info, "waiter pairing button added");
+                    _host.Log(LogLevel.Information, "waiter pairing button added");
                 }
                 else if (!enabled && _waiterButton != null)
                 { disposed = _waiterButton; _waiterButton = null; }
             }
             if (enabled) return;
-            if (disposed != null) { disposed.Dispose(); _host.Log(LogLevel.Info, "waiter pairing button removed"); }
+            if (disposed != null) { disposed.Dispose(); _host.Log(LogLevel.Information, "waiter pairing button removed"); }
             _pairing.Dispose();
             _waiter.Reset();
         }
@@ -684,7 +684,7 @@ namespace Velnoren.Iiko.Core
             try
             {
                 var result = _till.ApplyStock(snapshotAt, items);
-                _host.Log(LogLevel.Info, $"stock applied: {result.Written.Count} written, {result.Skipped.Count} skipped");
+                _host.Log(LogLevel.Information, $"stock applied: {result.Written.Count} written, {result.Skipped.Count} skipped");
                 // Items the cashier changed meanwhile were skipped: one re-read of the
                 // stock, at most every SkipResyncEvery, sends their true state back.
                 if (result.Skipped.Exists(s => s.Reason == "changed_by_cashier") &&

@@ -336,7 +336,7 @@ namespace Velnoren.Iiko.Core.Orders
         private void SafeTick()
         {
             try { Tick(); }
-            catch (Exception e) { _log(LogLevel.Warn, "guest window tick failed", e); }
+            catch (Exception e) { _log(LogLevel.Warning, "guest window tick failed", e); }
         }
 
         /// <summary>
@@ -350,14 +350,14 @@ namespace Velnoren.Iiko.Core.Orders
             try { open = _ops.Order.StillOpen(); }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "guest window: order state unreadable", e);
+                _log(LogLevel.Warning, "guest window: order state unreadable", e);
             }
 
             // Cleared before any closing, so the next Tick may start another check.
             lock (_gate) { _watching = false; }
             if (open) return;
 
-            _log(LogLevel.Info, string.Format("guest window closed: order {0} is closed or deleted", _ops.Order.Number), null);
+            _log(LogLevel.Information, string.Format("guest window closed: order {0} is closed or deleted", _ops.Order.Number), null);
             Close();
         }
 
@@ -1160,7 +1160,7 @@ namespace Velnoren.Iiko.Core.Orders
             catch (Exception e)
             {
                 // After a failed read, the previous sums and _sumsKnown stay as they were.
-                _log(LogLevel.Warn, "guest window: order sums unreadable", e);
+                _log(LogLevel.Warning, "guest window: order sums unreadable", e);
             }
         }
 
@@ -1252,7 +1252,7 @@ namespace Velnoren.Iiko.Core.Orders
             try { screen = Build(); }
             catch (Exception e) { _log(LogLevel.Error, "guest window screen not built", e); return; }
             try { _view.Render(screen); }
-            catch (Exception e) { _log(LogLevel.Warn, "guest window render failed", e); }
+            catch (Exception e) { _log(LogLevel.Warning, "guest window render failed", e); }
         }
 
         private GuestScreen Build()
@@ -1542,7 +1542,7 @@ namespace Velnoren.Iiko.Core.Orders
         {
             // A view that fails to close is logged and otherwise ignored.
             try { view.Close(); }
-            catch (Exception e) { _log(LogLevel.Warn, "guest window not closed", e); }
+            catch (Exception e) { _log(LogLevel.Warning, "guest window not closed", e); }
         }
 
         // -- presentation --------------------------------------------------

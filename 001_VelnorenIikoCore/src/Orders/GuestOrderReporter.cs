@@ -139,7 +139,7 @@ namespace Velnoren.Iiko.Core.Orders
                 sent++;
             }
 
-            if (sent > 0) _log(LogLevel.Info, $"guest orders resent: {sent}", null);
+            if (sent > 0) _log(LogLevel.Information, $"guest orders resent: {sent}", null);
         }
 
         private void Report(TillGuestOrder order, bool force)
@@ -212,7 +212,7 @@ namespace Velnoren.Iiko.Core.Orders
             if (previous == null
                 || previous.Payload.State != payload.State
                 || previous.Payload.Phone != payload.Phone)
-                _log(LogLevel.Info, $"guest order #{payload.Number} {payload.State}, {payload.Lines.Count} lines", null);
+                _log(LogLevel.Information, $"guest order #{payload.Number} {payload.State}, {payload.Lines.Count} lines", null);
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace Velnoren.Iiko.Core.Orders
             // bound QR also leaves a phone on the order.
             var saveError = Save(r.Guest.Phone);
             if (saveError != null) return Step.Fail(saveError, r);
-            _log(LogLevel.Info, string.Format(
+            _log(LogLevel.Information, string.Format(
                 "veya guest bound to order {0} by {1}", Order.Number, r.Guest.Method), null);
             // An offer the cloud reports but has not applied yet is applied at once, and only when
             // no bonuses are spent. The quiet call hides a lost connection and refusals, while a
@@ -147,7 +147,7 @@ namespace Velnoren.Iiko.Core.Orders
             var error = Order.ApplyBonusDiscount(Types.Offer.Value, a.Offer.Applied);
             if (error != null)
             {
-                _log(LogLevel.Warn, string.Format(
+                _log(LogLevel.Warning, string.Format(
                     "offer discount not applied on order {0}: {1}", Order.Number, error), null);
                 // The cloud has already counted the offer as used, so it is cancelled there to
                 // keep it with the guest. The cancel answer, if any, replaces the apply answer in
@@ -156,7 +156,7 @@ namespace Velnoren.Iiko.Core.Orders
                 return Step.Fail("Скидка «" + a.Offer.Title + "» не встала: " + error + "\n"
                                  + "Она осталась у гостя.", cancel ?? a);
             }
-            _log(LogLevel.Info, string.Format(
+            _log(LogLevel.Information, string.Format(
                 "offer discount on order {0}: {1}", Order.Number, a.Offer.Applied), null);
             return new Step { Answer = a, Done = true };
         }
@@ -218,7 +218,7 @@ namespace Velnoren.Iiko.Core.Orders
             // Errors from ApplyOffer are passed on in the note, but the step stays Done because
             // the code itself was accepted.
             var applied = ApplyOffer(a, null, quiet: false);
-            _log(LogLevel.Info, string.Format("{0} on order {1}", action, Order.Number), null);
+            _log(LogLevel.Information, string.Format("{0} on order {1}", action, Order.Number), null);
             return new Step { Answer = applied.Answer ?? a, Note = applied.Note,
                               Error = applied.Error,       Done = true };
         }
@@ -260,7 +260,7 @@ namespace Velnoren.Iiko.Core.Orders
             var error = Order.ApplyBonusDiscount(Types.Bonus.Value, a.Spent);
             if (error != null)
             {
-                _log(LogLevel.Warn, string.Format(
+                _log(LogLevel.Warning, string.Format(
                     "bonus discount not applied on order {0}: {1}", Order.Number, error), null);
                 // Undoes the spend in the cloud because the receipt refused the discount. The note
                 // tells the cashier whether that worked, and the cancel answer replaces the spend
@@ -273,7 +273,7 @@ namespace Velnoren.Iiko.Core.Orders
                                    + "Отменить списание сейчас не вышло. Бонусы вернутся гостю"
                                    + " при закрытии или удалении чека.", cancel ?? a);
             }
-            _log(LogLevel.Info, string.Format(
+            _log(LogLevel.Information, string.Format(
                 "bonuses spent on order {0}: {1}", Order.Number, a.Spent), null);
             return new Step { Answer = a, Note = "Списано " + Rub(a.Spent) + ". Скидка в чеке.", Done = true };
         }
@@ -344,9 +344,9 @@ namespace Velnoren.Iiko.Core.Orders
             // The cloud has already unbound the guest, so a failure to clear the phone is only
             // logged and the step still succeeds.
             try           { Order.ClearPhone(); }
-            catch (Exception ex) { _log(LogLevel.Warn, "guest phone not cleared", ex); }
+            catch (Exception ex) { _log(LogLevel.Warning, "guest phone not cleared", ex); }
             GuestChanged();
-            _log(LogLevel.Info, string.Format(
+            _log(LogLevel.Information, string.Format(
                 "veya guest unbound from order {0}", Order.Number), null);
             return new Step { Answer = a, Note = "Гость откреплён от заказа.", Done = true };
         }
@@ -409,7 +409,7 @@ namespace Velnoren.Iiko.Core.Orders
             }
             catch (Exception ex)
             {
-                _log(LogLevel.Warn, "loyalty.order " + action + " failed", ex);
+                _log(LogLevel.Warning, "loyalty.order " + action + " failed", ex);
                 return null;
             }
         }
@@ -436,7 +436,7 @@ namespace Velnoren.Iiko.Core.Orders
             catch (Exception ex)
             {
                 // A failed read sends an empty line list instead of dropping the request.
-                _log(LogLevel.Warn, "order lines not read for the offer", ex);
+                _log(LogLevel.Warning, "order lines not read for the offer", ex);
                 return new List<object>();
             }
         }

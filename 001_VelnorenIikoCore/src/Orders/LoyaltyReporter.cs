@@ -127,7 +127,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // after a restart.
                 Send("loyalty.purchase_reverted", new { iikoOrderId = e.IikoOrderId, returned = 0L, change = "deleted" },
                     string.Format("R {0}", e.IikoOrderId));
-                _log(LogLevel.Info, string.Format("loyalty open order deleted: {0}", e.IikoOrderId), null);
+                _log(LogLevel.Information, string.Format("loyalty open order deleted: {0}", e.IikoOrderId), null);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Velnoren.Iiko.Core.Orders
             object words;
             object offers;
             // The discount parts appear in the log only when the payload received them above.
-            _log(LogLevel.Info, string.Format("loyalty purchase reported: order #{0}, {1}", e.Number, e.Amount)
+            _log(LogLevel.Information, string.Format("loyalty purchase reported: order #{0}, {1}", e.Number, e.Amount)
                 + (payload.TryGetValue("discount", out words) ? string.Format(", bonus discount {0}", words) : "")
                 + (payload.TryGetValue("offerDiscount", out offers) ? string.Format(", offer discount {0}", offers) : ""), null);
         }
@@ -199,7 +199,7 @@ namespace Velnoren.Iiko.Core.Orders
             // of it from the refund.
             if (OwnStorno(e.IikoOrderId)) { _reverted.Add(e.IikoOrderId);
                     Append(string.Format("R {0}", e.IikoOrderId));
-                    _log(LogLevel.Info, string.Format("kiosk order {0} storned by the plugin, the cloud learns it from the refund", e.IikoOrderId), null); return; }
+                    _log(LogLevel.Information, string.Format("kiosk order {0} storned by the plugin, the cloud learns it from the refund", e.IikoOrderId), null); return; }
             // Any other storno of a kiosk order is reported like a registered purchase, with the
             // change forced to storned so a partial storno can still be detected.
             Revert(e, paid, "storned", "kiosk order");
@@ -219,7 +219,7 @@ namespace Velnoren.Iiko.Core.Orders
             _reverted.Add(e.IikoOrderId);
             Send("loyalty.purchase_reverted", new { iikoOrderId = e.IikoOrderId, returned = amount, change = change },
                 string.Format("R {0}", e.IikoOrderId));
-            _log(LogLevel.Info, string.Format("{0} reverted: order {1} ({2})", what, e.IikoOrderId, change), null);
+            _log(LogLevel.Information, string.Format("{0} reverted: order {1} ({2})", what, e.IikoOrderId, change), null);
         }
 
         // True when a storno returned only part of the amount and was handled as a partial
@@ -251,7 +251,7 @@ namespace Velnoren.Iiko.Core.Orders
                 _reverted.Add(e.IikoOrderId);
                 Send("loyalty.purchase_reverted", new { iikoOrderId = e.IikoOrderId, returned = returned, change = change },
                     string.Format("R {0}", e.IikoOrderId));
-                _log(LogLevel.Info, string.Format(
+                _log(LogLevel.Information, string.Format(
                     "{0} partly reverted: order {1}, {2} of {3}, storno unknown, once per order",
                     what, e.IikoOrderId, returned, amount), null);
                 return true;
@@ -270,7 +270,7 @@ namespace Velnoren.Iiko.Core.Orders
             else
                 Send("loyalty.purchase_reverted", new { iikoOrderId = e.IikoOrderId, returned = returned, change = change },
                     mark);
-            _log(LogLevel.Info, string.Format("{0} partly reverted: order {1}, storno {2}, {3} of {4}",
+            _log(LogLevel.Information, string.Format("{0} partly reverted: order {1}, storno {2}, {3} of {4}",
                 what, e.IikoOrderId, e.StornoId.Value, returned, amount), null);
             return true;
         }
@@ -385,7 +385,7 @@ namespace Velnoren.Iiko.Core.Orders
                 resent++;
             }
             if (resent > 0)
-                _log(LogLevel.Info, string.Format("loyalty events not delivered before restart sent again: {0}", resent), null);
+                _log(LogLevel.Information, string.Format("loyalty events not delivered before restart sent again: {0}", resent), null);
         }
 
         private void Rewrite(List<Tuple<string, string, string>> pending)

@@ -62,7 +62,7 @@ namespace Velnoren.Iiko.Core.Orders
                     var existing = _orders.FindByExternalNumber(req.ExternalNumber);
                     if (existing != null) return Repeat(req, existing);
                     var order = _orders.Create(req);
-                    _log(LogLevel.Info, string.Format("order {0} created as #{1}", req.ExternalNumber, order.Number), null);
+                    _log(LogLevel.Information, string.Format("order {0} created as #{1}", req.ExternalNumber, order.Number), null);
                     // The new order's own lock is held while it is checked.
                     using (_locks.Acquire(IdKey(order.Id))) return Checked(req, order);
                 });
@@ -82,7 +82,7 @@ namespace Velnoren.Iiko.Core.Orders
                 var gift = req.Prepayments.Count > 0;
                 if (existing.Status == TillOrderStatus.Open && gift)
                 {
-                    _log(LogLevel.Info, string.Format("order {0} already on till as #{1}, paying prepayments again", req.ExternalNumber, existing.Number), null);
+                    _log(LogLevel.Information, string.Format("order {0} already on till as #{1}, paying prepayments again", req.ExternalNumber, existing.Number), null);
                     // Checked skips verification here because prepayments are present, so a total
                     // difference is only logged.
                     return Checked(req, _orders.Pay(existing.Id, req.Prepayments));
@@ -92,7 +92,7 @@ namespace Velnoren.Iiko.Core.Orders
                     throw ClosedOtherwise(req.ExternalNumber);
                 // Every other case, such as an open order without prepayments or a closed one that
                 // carries them, is answered with the order as it stands.
-                _log(LogLevel.Info, string.Format("order {0} already on till as #{1}", req.ExternalNumber, existing.Number), null);
+                _log(LogLevel.Information, string.Format("order {0} already on till as #{1}", req.ExternalNumber, existing.Number), null);
                 return Checked(req, existing);
             }
         }
@@ -154,7 +154,7 @@ namespace Velnoren.Iiko.Core.Orders
                     // flag tells the caller which.
                     var result = _orders.Pay(req.IikoOrderId, req.Payments);
                     if (result.Status == TillOrderStatus.Closed)
-                        _log(LogLevel.Info, string.Format("order #{0} paid (attempt {1})", result.Number, req.Attempt), null);
+                        _log(LogLevel.Information, string.Format("order #{0} paid (attempt {1})", result.Number, req.Attempt), null);
                     else
                         _log(LogLevel.Warning, string.Format("order #{0} not closed after payment (attempt {1}): {2}",
                             result.Number, req.Attempt, result.Status), null);
@@ -181,7 +181,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // When the order was found by external number its id key is not held yet, so it is
                 // taken here for the delete itself.
                 using (_locks.Acquire(IdKey(order.Id))) DeleteOwn(order.Id);
-                _log(LogLevel.Info, string.Format("order #{0} deleted: {1}", order.Number, req.Reason), null);
+                _log(LogLevel.Information, string.Format("order #{0} deleted: {1}", order.Number, req.Reason), null);
                 return new { deleted = true };
             });
         }
@@ -215,7 +215,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // journaled as done.
                 if (result.Storned) { _stornos.Done(req.RefundId, req.IikoOrderId, result.StornoOrderId); KitchenAfterStorno.Serve(_orders, req.IikoOrderId, _log); }
                 else _stornos.Failed(req.RefundId, req.IikoOrderId);
-                _log(LogLevel.Info, string.Format("order {0} storned for refund {1} ({2})", req.IikoOrderId, req.RefundId, req.Writeoff), null);
+                _log(LogLevel.Information, string.Format("order {0} storned for refund {1} ({2})", req.IikoOrderId, req.RefundId, req.Writeoff), null);
                 // A storno the till did not carry out still returns a successful result, with
                 // storned false.
                 return new { storned = result.Storned, stornoOrderId = result.StornoOrderId };

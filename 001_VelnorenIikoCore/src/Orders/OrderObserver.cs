@@ -114,7 +114,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // callback never blocks. After CompleteAdding it throws InvalidOperationException,
                 // which is swallowed, so events arriving during shutdown are dropped quietly.
                 if (!_queue.TryAdd(e))
-                    _log(LogLevel.Warn, "order events queue is full, event dropped", null);
+                    _log(LogLevel.Warning, "order events queue is full, event dropped", null);
             }
             catch (InvalidOperationException)
             {
@@ -184,7 +184,7 @@ namespace Velnoren.Iiko.Core.Orders
             if (number.Length == 0)
             {
                 try { number = _orders.FindById(e.IikoOrderId)?.ExternalNumber ?? ""; }
-                catch (Exception x) { _log(LogLevel.Warn, "storned order " + e.IikoOrderId +
+                catch (Exception x) { _log(LogLevel.Warning, "storned order " + e.IikoOrderId +
                     " not resolved, reported without external number", x); }
             }
             // An empty number cannot be shown to belong to another order source, so it is
@@ -213,7 +213,7 @@ namespace Velnoren.Iiko.Core.Orders
             // Emptying the whole set past 20000 keys bounds memory but forgets which changes were
             // already reported.
             if (_reported.Count > 20000) _reported.Clear();
-            _log(LogLevel.Info, "order " + externalNumber + " (" + iikoOrderId + ") " + change + " on till by cashier", null);
+            _log(LogLevel.Information, "order " + externalNumber + " (" + iikoOrderId + ") " + change + " on till by cashier", null);
             _publish("order.observed", new
             {
                 iikoOrderId,

@@ -65,7 +65,7 @@ namespace Velnoren.Iiko.Core.Orders
             // are tracked in memory only.
             if (directory == null) return;
             try { Directory.CreateDirectory(directory); }
-            catch (Exception x) { _log(LogLevel.Warn, "receipts directory unavailable", x); }
+            catch (Exception x) { _log(LogLevel.Warning, "receipts directory unavailable", x); }
             _path = Path.Combine(directory, FileName);
             Load();
         }
@@ -110,7 +110,7 @@ namespace Velnoren.Iiko.Core.Orders
                 .Select(l => (object)new { productId = l.ProductId, sizeId = l.SizeId, amount = l.Amount, sum = l.Sum }).ToList()
                 : orderlines.Select(l => (object)new { productId = l.ProductId, sizeId = l.SizeId, amount = l.Amount }).ToList();
             this._publish("till.receipt", document);
-            _log(LogLevel.Info, "receipt reported: order #" + receipt.Number + " (" + receipt.Source + "), " +
+            _log(LogLevel.Information, "receipt reported: order #" + receipt.Number + " (" + receipt.Source + "), " +
                 receipt.Lines.Count + " lines", null);
         }
 
@@ -146,7 +146,7 @@ namespace Velnoren.Iiko.Core.Orders
                     if (Guid.TryParse(line.Trim(), out var id)) Remember(id);
                 }
             }
-            catch (Exception x) { _log(LogLevel.Warn, "receipts file unreadable", x); }
+            catch (Exception x) { _log(LogLevel.Warning, "receipts file unreadable", x); }
         }
 
         // Caller holds _gate.
@@ -172,7 +172,7 @@ namespace Velnoren.Iiko.Core.Orders
                 File.AppendAllText(_path, id + "\n", new UTF8Encoding(false));
                 _fileLines++;
             }
-            catch (Exception x) { _log(LogLevel.Warn, "receipts file not written", x); }
+            catch (Exception x) { _log(LogLevel.Warning, "receipts file not written", x); }
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Velnoren.Iiko.Core.Orders
             {
                 // The refusal code goes only to the log, and the cashier sees the gateway's
                 // message.
-                _log(LogLevel.Info, "refund for " + click.ExternalNumber + " refused: " + x.Code, null);
+                _log(LogLevel.Information, "refund for " + click.ExternalNumber + " refused: " + x.Code, null);
                 click.Ui.Message(Caption, x.Message);
                 return;
             }
@@ -83,7 +83,7 @@ namespace Velnoren.Iiko.Core.Orders
             {
                 // Only IO, timeout and cancellation errors count as an unreachable gateway. Any
                 // other exception leaves OnClick to the caller.
-                _log(LogLevel.Warn, "refund for " + click.ExternalNumber + ": gateway unavailable", x);
+                _log(LogLevel.Warning, "refund for " + click.ExternalNumber + ": gateway unavailable", x);
                 click.Ui.Message(Caption,
                     "Шлюз Galrara не отвечает. Проверьте службу GalraraGateway на этой кассе.");
                 return;
@@ -105,7 +105,7 @@ namespace Velnoren.Iiko.Core.Orders
                     DateTimeStyles.AdjustToUniversal)
                 .ToLocalTime();
 
-            _log(LogLevel.Info, "refund code issued for " + click.ExternalNumber, null);
+            _log(LogLevel.Information, "refund code issued for " + click.ExternalNumber, null);
             click.Ui.Message(Caption,
                 "Код возврата для гостя: " + code + "\n" +
                 "Сумма: " + sum.ToString("N2", CultureInfo.CurrentCulture) + "\n" +

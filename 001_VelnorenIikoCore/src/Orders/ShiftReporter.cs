@@ -73,7 +73,7 @@ namespace Velnoren.Iiko.Core.Orders
             _wake.Set();
             // Never wait on the worker past one bounded wait.
             if (_started && !_worker.Join(StopWait))
-                _log(LogLevel.Warn, "shift read still running at stop", null);
+                _log(LogLevel.Warning, "shift read still running at stop", null);
         }
 
         private void Loop()
@@ -116,7 +116,7 @@ namespace Velnoren.Iiko.Core.Orders
                 if (resend) Interlocked.Exchange(ref _resend, 1);
                 throw;
             }
-            if (state != _sent) _log(LogLevel.Info, "cash shift: " + state, null);
+            if (state != _sent) _log(LogLevel.Information, "cash shift: " + state, null);
             // _sent changes only after a successful publish, so a change whose publish failed is
             // tried again on the next tick.
             _sent = state;

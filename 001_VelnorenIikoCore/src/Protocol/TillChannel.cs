@@ -196,7 +196,7 @@ internal sealed class TillChannel : IDisposable
             if (_pending.Count >= MaxPending)
             {
                 _pending.RemoveFirst();
-                _log(LogLevel.Warn, "till channel: pending events overflow, oldest dropped", null);
+                _log(LogLevel.Warning, "till channel: pending events overflow, oldest dropped", null);
             }
 
             _pending.AddLast((coalesceKey, ev, sent));
@@ -275,7 +275,7 @@ internal sealed class TillChannel : IDisposable
             }
             catch (Exception e) when (!_stop.IsCancellationRequested)
             {
-                _log(LogLevel.Warn, "till channel down", e);
+                _log(LogLevel.Warning, "till channel down", e);
             }
 
             // Welcome is cleared after every session, clean or not, so Connected turns false and
@@ -325,7 +325,7 @@ internal sealed class TillChannel : IDisposable
             Welcome = welcome;
         }
 
-        _log(LogLevel.Info, $"till channel up, point {Welcome.PointId}", null);
+        _log(LogLevel.Information, $"till channel up, point {Welcome.PointId}", null);
         // Handlers run on this thread before the event sender starts, so they finish before any
         // queued event is sent.
         Established?.Invoke();
@@ -393,7 +393,7 @@ internal sealed class TillChannel : IDisposable
                 break;
 
             default:
-                _log(LogLevel.Warn, "till channel: unexpected frame " + frame["type"], null);
+                _log(LogLevel.Warning, "till channel: unexpected frame " + frame["type"], null);
                 break;
         }
     }
@@ -446,7 +446,7 @@ internal sealed class TillChannel : IDisposable
         // A failed send is logged rather than thrown, because Dispatch discards these tasks and no
         // caller awaits them.
         try { await SendAsync(socket, response, ct).ConfigureAwait(false); }
-        catch (Exception e) { _log(LogLevel.Warn, "response to " + request.Name + " not sent", e); }
+        catch (Exception e) { _log(LogLevel.Warning, "response to " + request.Name + " not sent", e); }
     }
 
     private async Task SendPendingAsync(ClientWebSocket socket, CancellationToken ct)
@@ -495,7 +495,7 @@ internal sealed class TillChannel : IDisposable
             if (next.Sent != null)
             {
                 try { next.Sent(); }
-                catch (Exception e) { _log(LogLevel.Warn, "till channel: after-send of " + next.Event.Name + " failed", e); }
+                catch (Exception e) { _log(LogLevel.Warning, "till channel: after-send of " + next.Event.Name + " failed", e); }
             }
         }
     }

@@ -106,7 +106,7 @@ internal sealed class CashierAuth<T> where T : class
             _sessionNote = null;
         }
 
-        _log(LogLevel.Info,
+        _log(LogLevel.Information,
             pin == null
                 ? "cashier PIN is not set: kiosk orders run as the plugin user"
                 : "cashier PIN is set: kiosk orders run as that employee",
@@ -153,7 +153,7 @@ internal sealed class CashierAuth<T> where T : class
 
             if (first)
             {
-                _log(LogLevel.Warn, "cashier PIN sign-in failed, kiosk orders run as the plugin user", ex);
+                _log(LogLevel.Warning, "cashier PIN sign-in failed, kiosk orders run as the plugin user", ex);
                 _notify("Пин-код сотрудника из настроек точки не подошёл. Заказы киоска идут от пользователя плагина");
             }
             return _pluginUser();
@@ -167,7 +167,7 @@ internal sealed class CashierAuth<T> where T : class
         }
         if (recovered)
         {
-            _log(LogLevel.Info, "cashier PIN sign-in works again", null);
+            _log(LogLevel.Information, "cashier PIN sign-in works again", null);
         }
 
         EnsureSession(credentials);
@@ -206,14 +206,14 @@ internal sealed class CashierAuth<T> where T : class
             // Clearing the note after a success means the next refusal is logged even if its
             // message repeats an earlier one.
             lock (_gate) _sessionNote = null;
-            _log(LogLevel.Info, "personal session of " + (employee ?? "the kiosk employee") + " opened by the plugin", null);
+            _log(LogLevel.Information, "personal session of " + (employee ?? "the kiosk employee") + " opened by the plugin", null);
         }
         catch (MissingMethodException ex)
         {
             // Not this version's API: the order goes in under the cashier without
             // a personal session, and no further attempt is made.
             lock (_gate) _sessionApiMissing = true;
-            _log(LogLevel.Warn, "this iikoFront cannot open a personal session from a plugin: open it for the kiosk employee by hand", ex);
+            _log(LogLevel.Warning, "this iikoFront cannot open a personal session from a plugin: open it for the kiosk employee by hand", ex);
         }
         catch (Exception ex)
         {
@@ -223,7 +223,7 @@ internal sealed class CashierAuth<T> where T : class
             lock (_gate) { first = _sessionNote != ex.Message; _sessionNote = ex.Message; }
             if (first)
             {
-                _log(LogLevel.Info, "personal session not opened: " + ex.Message, null);
+                _log(LogLevel.Information, "personal session not opened: " + ex.Message, null);
             }
         }
     }

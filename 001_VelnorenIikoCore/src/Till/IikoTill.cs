@@ -113,7 +113,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing window unavailable, code shown as text", e);
+                _log(LogLevel.Warning, "waiter pairing window unavailable, code shown as text", e);
                 // Callers get null on any failure, including one thrown inside factory.Open, and
                 // have to fall back to showing the code another way.
                 return null;
@@ -136,7 +136,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "guest window unavailable, iiko dialogs instead", e);
+                _log(LogLevel.Warning, "guest window unavailable, iiko dialogs instead", e);
                 return null;
             }
         }
@@ -152,7 +152,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "order edit barcode notifications are not available on this iikoFront", e);
+                _log(LogLevel.Warning, "order edit barcode notifications are not available on this iikoFront", e);
             }
 
             try
@@ -161,7 +161,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "order edit card notifications are not available on this iikoFront", e);
+                _log(LogLevel.Warning, "order edit card notifications are not available on this iikoFront", e);
             }
 
             // The bundle may hold two, one or no subscriptions; disposing it ends whichever were
@@ -202,7 +202,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "order edit scan handler failed", e);
+                _log(LogLevel.Warning, "order edit scan handler failed", e);
                 return false;
             }
         }
@@ -255,7 +255,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e) when (e is MissingMemberException or TypeLoadException)
             {
-                _log(LogLevel.Warn, "bill notifications are not available on this iikoFront", e);
+                _log(LogLevel.Warning, "bill notifications are not available on this iikoFront", e);
                 return new Disposables();
             }
         }
@@ -286,7 +286,7 @@ namespace Velnoren.Iiko.Core.Till
                     {
                         // A failing handler is logged as a warning and does not stop later bill
                         // notifications.
-                        _log(LogLevel.Warn, "bill check failed", e);
+                        _log(LogLevel.Warning, "bill check failed", e);
                     }
                 });
 
@@ -298,7 +298,7 @@ namespace Velnoren.Iiko.Core.Till
             _ = Task.Run(() =>
             {
                 try { _cashier.WarmUp(); }
-                catch (Exception e) { _log(LogLevel.Warn, "cashier warm-up failed", e); }
+                catch (Exception e) { _log(LogLevel.Warning, "cashier warm-up failed", e); }
             });
         }
 
@@ -376,7 +376,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "front version unavailable", e);
+                _log(LogLevel.Warning, "front version unavailable", e);
                 return "unknown";
             }
         }
@@ -575,7 +575,7 @@ namespace Velnoren.Iiko.Core.Till
             if (unreadable > 0)
             {
                 // One warning per pass, carrying the count and the first exception only.
-                _log(LogLevel.Warn, $"till modifier schemes: {unreadable} products unreadable", firstError);
+                _log(LogLevel.Warning, $"till modifier schemes: {unreadable} products unreadable", firstError);
             }
 
             return result;
@@ -666,7 +666,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "till prices: price category unavailable, base price list used", e);
+                _log(LogLevel.Warning, "till prices: price category unavailable, base price list used", e);
                 return null;
             }
         }
@@ -700,13 +700,13 @@ namespace Velnoren.Iiko.Core.Till
             _priceFailuresLogged = DateTime.UtcNow;
             if (key is null)
             {
-                _log(LogLevel.Info, "till prices: all prices readable again", null);
+                _log(LogLevel.Information, "till prices: all prices readable again", null);
                 return;
             }
 
             // The sample holds up to five ids in the order the products were read, not sorted.
             var sample = string.Join(", ", failed.Take(5));
-            _log(LogLevel.Warn, $"till prices: {failed.Count} products unavailable (e.g. {sample})", firstError);
+            _log(LogLevel.Warning, $"till prices: {failed.Count} products unavailable (e.g. {sample})", firstError);
         }
 
         private static void Add(List<TillPrice> result, Guid productId, Guid? sizeId, decimal price)
@@ -740,7 +740,7 @@ namespace Velnoren.Iiko.Core.Till
             // Disposables.
             if (!Capabilities().Contains("RegisterPaymentSystem"))
             {
-                _log(LogLevel.Warn, "payment systems are not available on this iikoFront", null);
+                _log(LogLevel.Warning, "payment systems are not available on this iikoFront", null);
                 return new Disposables();
             }
 
@@ -751,7 +751,7 @@ namespace Velnoren.Iiko.Core.Till
                 var registration = RegisterPaymentSystem(new KioskPaymentSystem(_log));
                 // The log line lists the active payment types bound to the kiosk system's id, so a
                 // missing binding is visible in the log.
-                _log(LogLevel.Info, "payment system «Veya киоск» registered (veya-kiosk), payment types bound: " + BoundPaymentTypes(), null);
+                _log(LogLevel.Information, "payment system «Veya киоск» registered (veya-kiosk), payment types bound: " + BoundPaymentTypes(), null);
                 return registration;
             }
             catch (Exception e)
@@ -799,7 +799,7 @@ namespace Velnoren.Iiko.Core.Till
             // is not added at all.
             if (!Capabilities().Contains("AddOrderExternalData"))
             {
-                _log(LogLevel.Warn, "order external data is not available on this iikoFront — no guest button", null);
+                _log(LogLevel.Warning, "order external data is not available on this iikoFront — no guest button", null);
                 return new Disposables();
             }
 
@@ -991,7 +991,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, what, e);
+                _log(LogLevel.Warning, what, e);
                 return GuestErrors.Describe(e);
             }
         }
@@ -1059,7 +1059,7 @@ namespace Velnoren.Iiko.Core.Till
                 {
                     // The exception is matched by its type name, so this code needs no reference
                     // to the exception type itself.
-                    _log(LogLevel.Info, $"order {orderId} changed while editing, retrying", null);
+                    _log(LogLevel.Information, $"order {orderId} changed while editing, retrying", null);
                 }
             }
         }
@@ -1126,7 +1126,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, $"bonus discount not applied to order {order.Id}", e);
+                _log(LogLevel.Warning, $"bonus discount not applied to order {order.Id}", e);
                 return e.Message;
             }
         }
@@ -1199,7 +1199,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, $"bonus discount not removed from order {order.Id}", e);
+                _log(LogLevel.Warning, $"bonus discount not removed from order {order.Id}", e);
                 return e.Message;
             }
         }
@@ -1354,7 +1354,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e) when (e is MissingMemberException or TypeLoadException)
             {
-                log(LogLevel.Warn, "storno sum is not available on this iikoFront, storno taken for the whole receipt", e);
+                log(LogLevel.Warning, "storno sum is not available on this iikoFront, storno taken for the whole receipt", e);
                 return null;
             }
         }
@@ -1517,7 +1517,7 @@ namespace Velnoren.Iiko.Core.Till
             // to feed.
             if (!Capabilities().Contains("AddOrderExternalData"))
             {
-                _log(LogLevel.Warn, "order external data is not available on this iikoFront — no guest orders for the order card", null);
+                _log(LogLevel.Warning, "order external data is not available on this iikoFront — no guest orders for the order card", null);
                 return new Disposables();
             }
 
@@ -1795,7 +1795,7 @@ namespace Velnoren.Iiko.Core.Till
             // Without the capability no button is added and an empty Disposables is returned.
             if (!Capabilities().Contains("AddButtonToClosedOrderScreen"))
             {
-                _log(LogLevel.Warn, "closed order button is not available on this iikoFront", null);
+                _log(LogLevel.Warning, "closed order button is not available on this iikoFront", null);
                 return new Disposables();
             }
 
@@ -1833,7 +1833,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "current user unavailable", e);
+                _log(LogLevel.Warning, "current user unavailable", e);
                 return "";
             }
         }
@@ -2048,7 +2048,7 @@ namespace Velnoren.Iiko.Core.Till
                 }
                 catch (Exception e)
                 {
-                    _log(LogLevel.Warn, "current orders unavailable for order events", e);
+                    _log(LogLevel.Warning, "current orders unavailable for order events", e);
                 }
             });
 
@@ -2069,7 +2069,7 @@ namespace Velnoren.Iiko.Core.Till
             }
             catch (Exception e) when (e is MissingMemberException or TypeLoadException)
             {
-                _log(LogLevel.Warn, $"{what} notifications are not available on this iikoFront", e);
+                _log(LogLevel.Warning, $"{what} notifications are not available on this iikoFront", e);
             }
         }
 

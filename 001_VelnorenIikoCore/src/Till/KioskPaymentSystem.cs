@@ -94,7 +94,7 @@ namespace Velnoren.Iiko.Core.Till
             // picking this type by hand finds no entry and is refused.
             if (KioskPaymentGuard.PaymentExpected(paymentItem.Id))
             {
-                _log(LogLevel.Info, string.Format("kiosk payment confirmed: order {0}, {1}", order.ExternalNumber, sum), null);
+                _log(LogLevel.Information, string.Format("kiosk payment confirmed: order {0}, {1}", order.ExternalNumber, sum), null);
                 return;
             }
             // The warning logs the screen number, while the success line above logs the external
@@ -112,7 +112,7 @@ namespace Velnoren.Iiko.Core.Till
             // any return made while a kiosk return runs is accepted.
             if (KioskPaymentGuard.ReturnExpected)
             {
-                _log(LogLevel.Info, string.Format("kiosk payment return confirmed: order {0}, {1}", orderId, sum), null);
+                _log(LogLevel.Information, string.Format("kiosk payment return confirmed: order {0}, {1}", orderId, sum), null);
                 return;
             }
             _log(LogLevel.Warning, string.Format("manual return of kiosk payment refused: order {0}, {1}", orderId, sum), null);

@@ -66,7 +66,7 @@ namespace Velnoren.Iiko.Core.Till
 
         public void OnError(Exception error)
         {
-            _log(LogLevel.Warn, _name + " stream failed, resubscribing", error);
+            _log(LogLevel.Warning, _name + " stream failed, resubscribing", error);
             lock (_gate)
             {
                 if (_disposed)

@@ -167,7 +167,7 @@ namespace Velnoren.Iiko.Core.Waiter
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing window not opened", e);
+                _log(LogLevel.Warning, "waiter pairing window not opened", e);
             }
             // The view may already have called Closed while opening; in that case the pairing is
             // not made active and gets no timer.
@@ -185,7 +185,7 @@ namespace Velnoren.Iiko.Core.Waiter
                 }
             }
             _log(
-                LogLevel.Info,
+                LogLevel.Information,
                 "waiter pairing started by " + (string.IsNullOrEmpty(click.UserName) ? "unknown user" : click.UserName),
                 null);
 
@@ -307,7 +307,7 @@ namespace Velnoren.Iiko.Core.Waiter
 
             // Logging and the notice run outside the lock; paired is set only on the paired
             // branch, since every other branch returns.
-            _log(LogLevel.Info,
+            _log(LogLevel.Information,
                 "waiter phone paired" + (string.IsNullOrWhiteSpace(deviceLabel) ? "" : ": " + deviceLabel.Trim()),
                 null);
             bool noView;
@@ -423,7 +423,7 @@ namespace Velnoren.Iiko.Core.Waiter
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing window not closed", e);
+                _log(LogLevel.Warning, "waiter pairing window not closed", e);
             }
         }
 
@@ -456,7 +456,7 @@ namespace Velnoren.Iiko.Core.Waiter
             try { view.Render(screen); }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing window not updated", e);
+                _log(LogLevel.Warning, "waiter pairing window not updated", e);
             }
         }
 
@@ -492,7 +492,7 @@ namespace Velnoren.Iiko.Core.Waiter
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter.pair.start failed", e);
+                _log(LogLevel.Warning, "waiter.pair.start failed", e);
                 error = Explain(e);
                 return null;
             }
@@ -502,7 +502,7 @@ namespace Velnoren.Iiko.Core.Waiter
             // All three fields are required; without a pairing id the status could not be polled.
             if (string.IsNullOrWhiteSpace(pairingId) || string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(code))
             {
-                _log(LogLevel.Warn, "waiter.pair.start answered without a code", null);
+                _log(LogLevel.Warning, "waiter.pair.start answered without a code", null);
                 error = "Облако не выдало код. Попробуй ещё раз";
                 return null;
             }
@@ -523,7 +523,7 @@ namespace Velnoren.Iiko.Core.Waiter
             }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing QR not built", e);
+                _log(LogLevel.Warning, "waiter pairing QR not built", e);
             }
             return ticket;
         }
@@ -611,7 +611,7 @@ namespace Velnoren.Iiko.Core.Waiter
             try { _notify("info", text); }
             catch (Exception e)
             {
-                _log(LogLevel.Warn, "waiter pairing notice not shown", e);
+                _log(LogLevel.Warning, "waiter pairing notice not shown", e);
             }
         }
     }

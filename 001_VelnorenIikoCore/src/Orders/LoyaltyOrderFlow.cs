@@ -57,6 +57,9 @@ namespace Velnoren.Iiko.Core.Orders
 			public bool NeedsCode { get; set; }
 			public OfferInfo Offer { get; set; }
 			public List<string> Hints { get; set; } = new List<string>();
+
+			/// <summary>Reads the gateway's loyalty.order reply, whose names are these properties in camelCase.</summary>
+			public static Answer From(JObject reply) => reply.ToObject<Answer>(Json.Serializer);
 		}
 
 		internal sealed class OfferInfo

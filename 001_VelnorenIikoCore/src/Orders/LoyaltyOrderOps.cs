@@ -136,7 +136,7 @@ namespace Velnoren.Iiko.Core.Orders
         /// lost connection and refusals come back without an error and carry r or the cloud's
         /// answer.
         /// </summary>
-        public Step ApplyOffer(LoyaltyOrderFlow.Answer r, Guid? offerId, bool quiet)
+        public Step ApplyOffer(LoyaltyOrderFlow.Answer r, Guid? offerId, bool quiet = false)
         {
             var a = Send("offer_apply", offerId: offerId);
             if (a == null)

@@ -160,12 +160,12 @@ namespace Velnoren.Iiko.Core.Orders
                 if (e.Status.Value != TillOrderStatus.Deleted ||
                     (known && previous == TillOrderStatus.Deleted))
                     return;
-                // A removed order is reported only if it was last seen as New. Removal of an
+                // A removed order is reported only if it was last seen as Open. Removal of an
                 // unknown order, or of one in any other state, is ignored.
-                if (e.Removed && (!known || previous != TillOrderStatus.New))
+                if (e.Removed && (!known || previous != TillOrderStatus.Open))
                     return;
                 // Example: an order seen Closed and then Deleted is served to the kitchen and
-                // reported as storned, while one seen New and then Deleted is reported as deleted
+                // reported as storned, while one seen Open and then Deleted is reported as deleted
                 // with no kitchen step. The kitchen step runs before the own-operation check in
                 // Report.
                 var storned = known && previous == TillOrderStatus.Closed;

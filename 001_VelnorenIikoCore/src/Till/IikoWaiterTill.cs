@@ -130,10 +130,10 @@ namespace Velnoren.Iiko.Core.Till
             var result = new List<WaiterOrderData>();
             foreach (var order in PluginContext.Operations.GetOrders(false, true))
             {
-                // Orders whose external number IikoTill.IsGalrara recognises are left out, and
+                // Orders whose external number IikoTill.IsVeya recognises are left out, and
                 // only New and Bill orders pass, so closed and deleted orders never reach the
                 // list.
-                if (order == null || IikoTill.IsGalrara(order.ExternalNumber)) continue;
+                if (order == null || IikoTill.IsVeya(order.ExternalNumber)) continue;
                 if (order.Status != OrderStatus.New && order.Status != OrderStatus.Bill) continue;
                 result.Add(Read(order));
             }
@@ -336,7 +336,7 @@ namespace Velnoren.Iiko.Core.Till
         {
             switch (status)
             {
-                case OrderStatus.New: return WaiterOrderStatus.New;
+                case OrderStatus.New: return WaiterOrderStatus.Open;
                 case OrderStatus.Bill: return WaiterOrderStatus.Bill;
                 case OrderStatus.Closed: return WaiterOrderStatus.Closed;
                 // Any status other than New, Bill or Closed reports as Deleted.

@@ -343,7 +343,7 @@ namespace Velnoren.Iiko.Core.Waiter
                 return failure.Reason == WaiterFailureReason.InUse || failure.Reason == WaiterFailureReason.Modified ? WaiterErrors.OrderInUse(terminal) : Refusal(session, failure, cancel ? Need.CancelBill : Need.Print);
             }
 
-            if (decision == OnScreenEdit.Applied)
+            if (decision == OnScreenEdit.Done)
             {
                 _log(LogLevel.Information, "waiter: bill of order " + order.Number + " " + (cancel ? "cancelled" : "printed") + " on this till's screen", null);
                 return null;
@@ -431,7 +431,7 @@ namespace Velnoren.Iiko.Core.Waiter
                     : Refusal(null, failure, edit.ChangesDiscount ? Need.Discount : Need.Phone);
             }
 
-            if (decision == OnScreenEdit.Applied)
+            if (decision == OnScreenEdit.Done)
             {
                 _log(LogLevel.Information, "waiter: order " + order.Number + " changed on this till's screen", null);
                 return null;

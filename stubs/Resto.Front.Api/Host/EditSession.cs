@@ -128,7 +128,7 @@ namespace Resto.Front.Api.Host
         {
             var it = o.ItemList.FirstOrDefault(i => i.Id == item.Id && !i.Deleted) ?? throw new EntityNotFoundException($"no item {item.Id}");
             if (amount <= 0) throw new ConstraintViolationException($"amount {amount} is not positive");
-            b.S.CheckStock(it.MainProduct, it.Size, amount);
+            b.S.CheckStock(it.MainProduct, it.Size, amount, it.Id);
             it.Amount = amount;
         });
 

@@ -309,7 +309,7 @@ namespace Resto.Front.Api.Host
 
         /// <summary>
         /// A barcode scanned on the order screen. Plug-ins get it first; when none takes it, a product
-        /// with that barcode is added to the order. True when someone used it.
+        /// with that barcode is added to the order (in its first size). True when someone used it.
         /// </summary>
         public bool ScanBarcode(string barcode)
         {
@@ -317,7 +317,8 @@ namespace Resto.Front.Api.Host
             if (Hub.OrderEditBarcodeScanned.Fire((barcode, order, ScreenOps, View))) return true;
             var product = Products.FirstOrDefault(p => p.Barcode == barcode && p.IsActive);
             if (product == null) return false;
-            AddItem(order.Id, product.Id);
+            var size = product.Scale == null ? null : Scales[product.Scale.Id].Sizes.First(z => product.DisabledSizes.All(x => x.Id != z.Id));
+            AddItem(order.Id, product.Id, 1, size?.Id);
             return true;
         }
 
@@ -404,13 +405,20 @@ namespace Resto.Front.Api.Host
             lock (Gate) return key == null ? null : Processors.FirstOrDefault(p => string.Equals(p.Processor.PaymentSystemKey, key, StringComparison.OrdinalIgnoreCase)).Processor;
         }
 
-        internal (decimal Amount, DateTime? ChangedAt)? StockOf(IProduct product, IProductSize size) =>
-            Stock.TryGetValue(new ProductAndSize(product, size), out var v) || Stock.TryGetValue(new ProductAndSize(product, null), out v) ? v : null;
-
-        internal void CheckStock(IProduct product, IProductSize size, decimal amount)
+        /// <summary>
+        /// Refuses a line when the stop list leaves less of the product than the open orders already
+        /// hold plus the amount asked (the line itself, when it changes, not counted twice).
+        /// </summary>
+        internal void CheckStock(IProduct product, IProductSize size, decimal amount, Guid? lineId = null)
         {
-            if (StockOf(product, size) is { } left && left.Amount < amount)
-                throw new ConstraintViolationException($"«{product.Name}» is on the stop list: {left.Amount} left");
+            var key = new ProductAndSize(product, size);
+            if (!Stock.ContainsKey(key)) key = new ProductAndSize(product, null);
+            if (!Stock.TryGetValue(key, out var left)) return;
+            var held = Orders.Where(o => o.Open).SelectMany(o => o.ItemList)
+                .Where(i => !i.Deleted && i.Id != lineId && i.MainProduct.Id == product.Id && (key.ProductSize == null || i.Size?.Id == key.ProductSize.Id))
+                .Sum(i => i.Amount);
+            if (left.Amount < held + amount)
+                throw new ConstraintViolationException($"«{product.Name}» is on the stop list: {left.Amount} left, {held} in open orders");
         }
 
         internal void SetStock(IProduct product, IProductSize size, decimal? amount)

@@ -184,7 +184,7 @@ internal static class Program
                 IOrderCompoundItem c => (c.PrimaryComponent.Product.Name, c.PrimaryComponent.ResultSum, c.CommonModifiers),
                 _ => ("?", 0m, (IReadOnlyList<IOrderModifierItem>)Array.Empty<IOrderModifierItem>()),
             };
-            var mods = modifiers.Where(m => !m.Deleted).Select(m => $" +{m.Product.Name}{(m.Amount == 1 ? "" : " x" + m.Amount)}");
+            var mods = modifiers.Where(m => !m.Deleted).Select(m => $" +{m.Product.Name}{(m.Amount == 1 ? "" : " x" + m.Amount)}{(m.ResultSum == 0 ? "" : $" {m.ResultSum:0.00}")}");
             Console.WriteLine($"  {++line}. {name}{(item.Size == null ? "" : " " + item.Size.Name)} x{item.Amount:0.###} = {sum:0.00}{string.Concat(mods)}");
         }
         foreach (var d in o.AppliedDiscounts) Console.WriteLine($"  discount {d.Discount.DiscountType.Name} -{d.DiscountSum:0.00}");

@@ -19,11 +19,11 @@ namespace Velnoren.Iiko.Core.Orders
             else _confirmed[orderId] = sum;
         }
 
-        /// <summary>Null when the discount matches what was confirmed, else what is wrong.</summary>
+        /// <summary>Null when the bill's bonus discount is covered by the bonuses confirmed spent, else what is wrong.</summary>
         public string? Check(Guid orderId, long discount)
         {
             _confirmed.TryGetValue(orderId, out var spent);
-            return discount == spent ? null : $"bonus discount {discount} against {spent} confirmed";
+            return discount <= spent ? null : $"bonus discount {discount} against {spent} confirmed";
         }
     }
 }

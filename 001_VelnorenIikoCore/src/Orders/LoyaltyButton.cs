@@ -375,7 +375,7 @@ namespace Velnoren.Iiko.Core.Orders
         }
 
         /// <summary>
-        /// Wraps the click's bonus discount actions so that every discount
+        /// Wraps the click's bonus discount actions so that every bonus discount (not the offer's)
         /// applied or removed without an error is reported.
         /// </summary>
         private void Watch(OrderEditClick click)
@@ -393,7 +393,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // Error text or null, same as the wrapped action — a discount
                 // that did not apply reports nothing and does not count.
                 var error = apply(typeId, sum);
-                if (error == null)
+                if (error == null && typeId == _settings?.Invoke()?.LoyaltyDiscountTypeId)
                 {
                     Report(click.OrderId, sum);
                 }
@@ -403,7 +403,7 @@ namespace Velnoren.Iiko.Core.Orders
             click.RemoveBonusDiscount = typeId =>
             {
                 var error = remove(typeId);
-                if (error == null)
+                if (error == null && typeId == _settings?.Invoke()?.LoyaltyDiscountTypeId)
                 {
                     // Zero is reported for a removed discount.
                     Report(click.OrderId, 0);

@@ -25,7 +25,7 @@ namespace Velnoren.Iiko.Core.Till
         /// Identifier reported through PaymentSystemKey; Name below is the text shown as the
         /// payment type.
         /// </summary>
-        public const string Key = "galrara-kiosk";
+        public const string Key = "veya-kiosk";
 
         /// <summary>Имя типа оплаты на кассе.</summary>
         public const string Name = "Galrara киоск";

@@ -29,6 +29,7 @@ internal static class Program
         order [table]                           new order
         add <order> <product> [amount] [size] [+modifier ...]
         open [order]                            put the order on screen (none: close the screen)
+        discount <order> <type> <sum>           a cashier's discount on the order
         bill <order> | pay <order> <payment> | close <order> | delete <order>
         storno <order> <payment>                storno a closed order
         stock [<product> [size] <amount|none>]  the stop list; set what is left
@@ -93,6 +94,7 @@ internal static class Program
                 if (a.Length == 0) _till.CloseScreen(); else _till.OpenOnScreen(Order(a[0]));
                 Show(_till.OrderOnScreen);
                 break;
+            case "discount": Then(Order(a[0]), id => _till.AddDiscount(id, Pick(_data.DiscountTypes, a[1], t => t.Name, "discount type").Id, decimal.Parse(a[2]))); break;
             case "bill": Then(Order(a[0]), _till.Bill); break;
             case "pay": Then(Order(a[0]), id => _till.Pay(id, Payment(a[1]))); break;
             case "close": Then(Order(a[0]), id => _till.Close(id)); break;

@@ -145,6 +145,31 @@ namespace Velnoren.Iiko.Tests
         }
 
         [Fact]
+        public void TheGuestButtonBindsAGuestSpendsBonusesAndThePurchaseIsReported()
+        {
+            long spent = 0;
+            using var peer = new GatewayPeer(new { loyaltyOrders = true, loyaltyDiscountTypeId = Ids.Bonus }, (name, p) =>
+            {
+                if ((string)p["action"] == "spend") spent = (long)p["amount"];
+                // An order with no guest yet answers without one.
+                if ((string)p["action"] == "state") return JObject.FromObject(new { online = true, ok = true });
+                return JObject.FromObject(new
+                {
+                    online = true, ok = true, spent, spendable = 20000 - spent,
+                    guest = new { phone = (string)p["phone"] ?? "+79991234567", method = "phone", name = "Анна", balance = 50000 - spent },
+                });
+            });
+            var id = CashierOrder(peer.Front.State);
+            peer.Front.State.OpenOnScreen(id);
+            var shown = peer.Press("Гость Galrara", id, "phone: +79991234567\n1\n100\n\n0\n");
+            Assert.Contains("Анна", shown);
+            Assert.Equal(10000, spent);
+            Assert.Equal(100, peer.Front.State.FindOrder(id).AppliedDiscounts.Single(d => d.Discount.DiscountType.Id == Ids.Bonus).DiscountSum);
+            peer.Front.State.Pay(id, Ids.Cash);
+            Assert.Equal("+79991234567", (string)peer.Event("loyalty.purchase", e => (Guid)e["iikoOrderId"] == id)["phone"]);
+        }
+
+        [Fact]
         public void PairingShowsTheCodeAsTextWithoutTheWindow()
         {
             using var peer = new GatewayPeer(Settings, (name, p) => name == "waiter.pair.start"

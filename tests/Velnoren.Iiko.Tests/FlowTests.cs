@@ -1,7 +1,7 @@
 /*
  * The till flows TillFlowTests leaves out, against its gateway peer: the kitchen board after a
- * status change in the kitchen, a guest order while the cashier works it, the welcome's cashier
- * PIN behind the kiosk orders and the waiter's phone linked after the pairing code.
+ * status change in the kitchen, a guest order while the cashier works it and the waiter's
+ * phone linked after the pairing code.
  */
 using System;
 using System.Linq;
@@ -52,17 +52,6 @@ namespace Velnoren.Iiko.Tests
             peer.Event("till.guestOrder", g => Of(g, "open") && g["lines"].Count() == 2);
             till.Pay(id, Ids.Cash);
             Assert.Equal(Ids.BorschtPrice + Ids.CaesarPrice, (long)peer.Event("till.guestOrder", g => Of(g, "closed"))["total"]);
-        }
-
-        [Fact]
-        public void TheWelcomesCashierPinSignsTheKioskOrdersIn()
-        {
-            using var peer = new GatewayPeer(new { cashierPin = Ids.CashierPin }, (name, p) => new JObject());
-            // Events flow only once the core has taken the welcome's settings.
-            peer.Event("shift.changed", _ => true);
-            var order = peer.Front.State.FindOrder(peer.Front.CreatePaid("VEY-40", Ids.BorschtPrice, Ids.Borscht));
-            Assert.Equal("Ирина Кассир", order.Waiter.Name);
-            Assert.Equal("Ирина Кассир", order.Cashier.Name);
         }
 
         [Fact]

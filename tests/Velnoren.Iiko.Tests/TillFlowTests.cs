@@ -49,6 +49,8 @@ namespace Velnoren.Iiko.Tests
                 }
             });
             Assert.True(connected.Task.Wait(TimeSpan.FromSeconds(10)), "the core did not connect");
+            // The dictionaries go out after the core has taken the welcome's settings.
+            Assert.True(SpinWait.SpinUntil(() => Events.Any(e => (string)e["name"] == "till.dictionaries"), TimeSpan.FromSeconds(10)), "the core took no welcome");
         }
 
         /// <summary>Waits for an event that matches.</summary>
@@ -67,8 +69,6 @@ namespace Velnoren.Iiko.Tests
         /// <summary>Presses the core's button with the dialogs answered by these lines; what the till showed.</summary>
         public string Press(string caption, Guid? orderId, string answers)
         {
-            // The welcome's buttons come once the core has taken it.
-            SpinWait.SpinUntil(() => Front.State.Buttons.Any(b => b.Caption == caption), TimeSpan.FromSeconds(10));
             var shown = new StringWriter();
             Console.SetIn(new StringReader(answers));
             Console.SetOut(shown);

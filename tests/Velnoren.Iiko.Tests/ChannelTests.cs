@@ -56,10 +56,10 @@ namespace Velnoren.Iiko.Tests
             Assert.Contains("[Veya] со шлюза", front.State.Messages);
         }
 
-        private static async Task Send(WebSocket socket, object frame, CancellationToken ct) =>
+        internal static async Task Send(WebSocket socket, object frame, CancellationToken ct) =>
             await socket.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(frame)), WebSocketMessageType.Text, true, ct);
 
-        private static async Task<JObject> Receive(WebSocket socket, CancellationToken ct)
+        internal static async Task<JObject> Receive(WebSocket socket, CancellationToken ct)
         {
             var buffer = new byte[64 * 1024];
             using var message = new MemoryStream();

@@ -8,11 +8,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Host;
 using Xunit;
@@ -37,15 +34,15 @@ namespace Velnoren.Iiko.Tests
             _ = Task.Run(async () =>
             {
                 var socket = (await (await _listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
-                await Receive(socket);
-                await Send(socket, new { type = "welcome", pointId = Guid.NewGuid(), settings });
+                await ChannelTests.Receive(socket, _stop.Token);
+                await ChannelTests.Send(socket, new { type = "welcome", pointId = Guid.NewGuid(), settings }, _stop.Token);
                 connected.SetResult();
                 while (!_stop.IsCancellationRequested)
                 {
-                    var frame = await Receive(socket);
+                    var frame = await ChannelTests.Receive(socket, _stop.Token);
                     if ((string)frame["type"] == "event") Events.Enqueue(frame);
                     else if ((string)frame["type"] == "request")
-                        await Send(socket, new { type = "response", id = frame["id"], ok = true, payload = answer((string)frame["name"], (JObject)frame["payload"]) });
+                        await ChannelTests.Send(socket, new { type = "response", id = frame["id"], ok = true, payload = answer((string)frame["name"], (JObject)frame["payload"]) }, _stop.Token);
                 }
             });
             Assert.True(connected.Task.Wait(TimeSpan.FromSeconds(10)), "the core did not connect");
@@ -75,23 +72,6 @@ namespace Velnoren.Iiko.Tests
             try { Front.State.Press(Front.State.Buttons.Single(b => b.Caption == caption), orderId); }
             finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
             return shown.ToString();
-        }
-
-        private async Task Send(WebSocket socket, object frame) =>
-            await socket.SendAsync(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(frame)), WebSocketMessageType.Text, true, _stop.Token);
-
-        private async Task<JObject> Receive(WebSocket socket)
-        {
-            var buffer = new byte[64 * 1024];
-            using var message = new MemoryStream();
-            WebSocketReceiveResult result;
-            do
-            {
-                result = await socket.ReceiveAsync(buffer, _stop.Token);
-                message.Write(buffer, 0, result.Count);
-            }
-            while (!result.EndOfMessage);
-            return JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
         }
 
         public void Dispose()

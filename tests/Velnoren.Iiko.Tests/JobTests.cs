@@ -121,9 +121,11 @@ namespace Velnoren.Iiko.Tests
             var key = front.SignIn();
             var id = front.State.CreateOrder(1);
             front.State.AddItem(id, Ids.Borscht);
-            var answer = front.Ok("waiter.apply", new { sessionKey = key, iikoOrderId = id, discountTypeId = Ids.Bonus, discountSum = 5000 });
+            front.Ok("waiter.apply", new { sessionKey = key, iikoOrderId = id, discountTypeId = Ids.Bonus, discountSum = 5000, guestPhone = "+79997654321" });
+            var answer = front.Ok("waiter.apply", new { sessionKey = key, iikoOrderId = id, discountTypeId = Ids.Bonus, discountSum = 5000, guestPhone = "+79991234567" });
             Assert.Equal(5000L, (long)answer["discountSum"]);
             Assert.Equal(50m, front.State.FindOrder(id).AppliedDiscounts.Where(d => d.Discount.DiscountType.Id == Ids.Bonus).Sum(d => Math.Abs(d.DiscountSum)));
+            Assert.Equal("+79991234567", (string)Assert.Single(front.Ok("waiter.orders", new { sessionKey = key })["orders"])["guestPhone"]);
         }
 
         [Fact]

@@ -107,6 +107,8 @@ namespace Velnoren.Iiko.Tests
             front.State.AddItem(id, Ids.Borscht);
             Assert.Throws<PaymentActionFailedException>(() => front.State.Pay(id, Ids.KioskPay));
             Assert.NotEqual(OrderStatus.Closed, front.State.FindOrder(id).Status);
+            front.State.Pay(id, Ids.Cash);
+            Assert.Equal(OrderStatus.Closed, front.State.FindOrder(id).Status);
         }
 
         [Fact]

@@ -566,9 +566,9 @@ namespace Velnoren.Iiko.Core.Till
         {
             // An existing phone is deleted first; a null phone leaves the order with none.
             if (had)
-                session.DeleteOrderExternalData("galrara.guest.phone", order);
+                session.DeleteOrderExternalData(IikoTill.GuestPhoneKey, order);
             if (phone != null)
-                session.AddOrderExternalData("galrara.guest.phone", new ExternalDataItem(phone, false), order);
+                session.AddOrderExternalData(IikoTill.GuestPhoneKey, new ExternalDataItem(phone, false), order);
         }
     }
 }

@@ -263,11 +263,12 @@ namespace Resto.Front.Api.Host
         public void Close(Guid orderId, bool needReceipt = true) =>
             OpsFor(orderId).PayOrder(Ops.GetOrderById(orderId), false, Credentials(), new ChequeAdditionalInfo(needReceipt, null, null, null, null, false));
 
-        /// <summary>Pays the whole remaining sum with one payment type and closes the order.</summary>
+        /// <summary>Pays the whole remaining sum with one payment type and closes the order; a refused payment is dropped, as the cashier would.</summary>
         public void Pay(Guid orderId, Guid paymentTypeId)
         {
-            AddPayment(orderId, paymentTypeId);
-            Close(orderId);
+            var id = AddPayment(orderId, paymentTypeId);
+            try { Close(orderId); }
+            catch { Change(() => LiveOrder(orderId).PaymentList.RemoveAll(p => p.Id == id && !p.IsProcessed)); throw; }
         }
 
         public void DeleteOrder(Guid orderId) => OpsFor(orderId).DeleteOrder(Ops.GetOrderById(orderId), Credentials());

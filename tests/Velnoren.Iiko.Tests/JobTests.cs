@@ -82,6 +82,19 @@ namespace Velnoren.Iiko.Tests
         }
 
         [Fact]
+        public void TheCashierPinSignsKioskOrdersIn()
+        {
+            using var front = new Front();
+            front.Ok("settings.update", new { settings = new { cashierPin = Ids.CashierPin } });
+            // The warm-up signs the cashier in and opens the personal session before the first order.
+            var ops = Resto.Front.Api.PluginContext.Operations;
+            var cashier = ops.GetUser(ops.AuthenticateByPin(Ids.CashierPin));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => cashier.IsSessionOpen, 5000));
+            var id = front.Create("VEY-9", Ids.BorschtPrice, Ids.Borscht);
+            Assert.Equal("Ирина Кассир", front.State.FindOrder(id).Waiter.Name);
+        }
+
+        [Fact]
         public void SettingsUpdateSwitchesTheWaiterOn()
         {
             using var front = new Front();

@@ -1,8 +1,10 @@
 /*
  * The rules the till side rests on: the cashier-change check of stock writes, the kiosk payment
- * guard and payment system, and the planning of required and compound modifiers.
+ * guard and payment system, the planning of required and compound modifiers, and the cashier
+ * PIN's sign-in and personal sessions.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
@@ -206,6 +208,66 @@ namespace Velnoren.Iiko.Tests
             Assert.Equal((1, 3), (common.Children[0].DefaultAmount, common.Children[0].MaximumAmount));
             Assert.Equal((0, 2), (split.Children[0].DefaultAmount, split.Children[0].MaximumAmount));
             Assert.Equal(2, schema.Groups.Count);
+        }
+    }
+
+    public sealed class CashierAuthTests
+    {
+        private readonly List<string> _notices = new(), _sessions = new();
+        private string _shift = "A";
+        private DateTime _now = new(2025, 3, 1, 10, 0, 0, DateTimeKind.Utc);
+        private Func<string, string> _openSession;
+
+        private CashierAuth<string> Auth()
+        {
+            _openSession ??= user => { _sessions.Add(user); return user; };
+            return new CashierAuth<string>(pin => pin == "1111" ? "cashier" : throw new InvalidOperationException("wrong pin"),
+                () => "plugin", u => _openSession(u), () => _shift, () => _now, (l, m, e) => { }, _notices.Add);
+        }
+
+        [Fact]
+        public void AWrongPinFallsBackToThePluginUserAndIsToldOncePerRunOfFailures()
+        {
+            var auth = Auth();
+            Assert.Equal("plugin", auth.Get());
+            auth.Use(" 7 ");
+            Assert.Equal("plugin", auth.Get());
+            Assert.Equal("plugin", auth.Get());
+            Assert.Single(_notices);
+            auth.Use("1111");
+            Assert.Equal("cashier", auth.Get());
+            auth.Use("7");
+            auth.Get();
+            Assert.Equal(2, _notices.Count);
+        }
+
+        [Fact]
+        public void ASessionIsOpenedOncePerIntervalAndShift()
+        {
+            var auth = Auth();
+            auth.Use("1111");
+            auth.Get();
+            _now += TimeSpan.FromMinutes(2);
+            auth.Get();
+            Assert.Single(_sessions);
+            _shift = "B";
+            auth.Get();
+            _now += CashierAuth<string>.SessionEvery;
+            auth.Get();
+            Assert.Equal(3, _sessions.Count);
+        }
+
+        [Fact]
+        public void AFrontWithoutTheSessionApiIsNotAskedAgain()
+        {
+            var calls = 0;
+            _openSession = u => { calls++; throw new MissingMethodException(); };
+            var auth = Auth();
+            auth.Use("1111");
+            Assert.Equal("cashier", auth.Get());
+            _now += CashierAuth<string>.SessionEvery;
+            auth.Get();
+            Assert.Equal(1, calls);
         }
     }
 }

@@ -8,27 +8,17 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Kitchen;
-using Resto.Front.Api.Host;
 using Xunit;
 
 namespace Velnoren.Iiko.Tests
 {
     public sealed class FlowTests
     {
-        private static Guid CashierOrder(FrontState till, Guid product)
-        {
-            till.LoginByPin(Ids.CashierPin);
-            till.SetPersonalSession(true);
-            var id = till.CreateOrder(1);
-            till.AddItem(id, product);
-            return id;
-        }
-
         [Fact]
         public void AKitchenStatusChangeMovesTheNumberOnTheBoard()
         {
             using var peer = new GatewayPeer(new { }, (name, p) => new JObject());
-            var id = CashierOrder(peer.Front.State, Ids.Borscht);
+            var id = TillFlowTests.CashierOrder(peer.Front.State, Ids.Borscht);
             var number = peer.Front.State.FindOrder(id).Number;
             peer.Event("kitchen.snapshot", k => k["cooking"].Values<int>().Contains(number));
             peer.Front.State.SetKitchenStatus(id, KitchenOrderItemProcessingStatus.Processed);
@@ -44,7 +34,7 @@ namespace Velnoren.Iiko.Tests
                 online = true, provider = "inapp", phone = (string)p["phone"], guest = new { isNew = true, earnPercent = 5 },
             }));
             var till = peer.Front.State;
-            var id = CashierOrder(till, Ids.Borscht);
+            var id = TillFlowTests.CashierOrder(till, Ids.Borscht);
             peer.Press("Гость Galrara", id, "phone: +79991234567\n\n");
             bool Of(JObject g, string state) => (Guid)g["iikoOrderId"] == id && (string)g["state"] == state;
             Assert.Equal("+79991234567", (string)peer.Event("till.guestOrder", g => Of(g, "open"))["phone"]);

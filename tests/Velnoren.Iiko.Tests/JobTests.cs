@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Host;
@@ -87,9 +88,9 @@ namespace Velnoren.Iiko.Tests
             using var front = new Front();
             front.Ok("settings.update", new { settings = new { cashierPin = Ids.CashierPin } });
             // The warm-up signs the cashier in and opens the personal session before the first order.
-            var ops = Resto.Front.Api.PluginContext.Operations;
+            var ops = PluginContext.Operations;
             var cashier = ops.GetUser(ops.AuthenticateByPin(Ids.CashierPin));
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => cashier.IsSessionOpen, 5000));
+            Assert.True(SpinWait.SpinUntil(() => cashier.IsSessionOpen, 5000));
             var id = front.Create("VEY-9", Ids.BorschtPrice, Ids.Borscht);
             Assert.Equal("Ирина Кассир", front.State.FindOrder(id).Waiter.Name);
         }

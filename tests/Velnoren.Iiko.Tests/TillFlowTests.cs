@@ -88,13 +88,12 @@ namespace Velnoren.Iiko.Tests
 
         private static JObject Nothing(string name, JObject payload) => new();
 
-        private static Guid CashierOrder(FrontState till)
+        internal static Guid CashierOrder(FrontState till, params Guid[] products)
         {
             till.LoginByPin(Ids.CashierPin);
             till.SetPersonalSession(true);
             var id = till.CreateOrder(1);
-            till.AddItem(id, Ids.Borscht);
-            till.AddItem(id, Ids.Caesar);
+            foreach (var product in products) till.AddItem(id, product);
             return id;
         }
 
@@ -104,7 +103,7 @@ namespace Velnoren.Iiko.Tests
             using var peer = new GatewayPeer(Settings, Nothing);
             var own = peer.Front.CreatePaid("VEY-30", Ids.BorschtPrice, Ids.Borscht);
             peer.Front.Ok("order.storno", new { refundId = Guid.NewGuid(), iikoOrderId = own });
-            var id = CashierOrder(peer.Front.State);
+            var id = CashierOrder(peer.Front.State, Ids.Borscht, Ids.Caesar);
             peer.Front.State.Pay(id, Ids.Cash);
 
             Assert.Equal(Ids.BorschtPrice + Ids.CaesarPrice, (long)peer.Event("till.receipt", r => (Guid)r["iikoOrderId"] == id)["total"]);
@@ -119,7 +118,7 @@ namespace Velnoren.Iiko.Tests
             using var peer = new GatewayPeer(Settings, (name, p) => JObject.FromObject(new { code = "135790", sum = 38000, expiresAt = DateTime.UtcNow.AddMinutes(30) }));
             var kiosk = peer.Front.CreatePaid("VEY-31", Ids.BorschtPrice, Ids.Borscht);
             Assert.Contains("135 790", peer.Press("Возврат киоск", kiosk, "1\n\n"));
-            var other = CashierOrder(peer.Front.State);
+            var other = CashierOrder(peer.Front.State, Ids.Borscht, Ids.Caesar);
             peer.Front.State.Pay(other, Ids.Cash);
             Assert.Contains("не на киоске", peer.Press("Возврат киоск", other, "\n"));
         }
@@ -139,7 +138,7 @@ namespace Velnoren.Iiko.Tests
                     guest = new { phone = (string)p["phone"] ?? "+79991234567", method = "phone", name = "Анна", balance = 50000 - spent },
                 });
             });
-            var id = CashierOrder(peer.Front.State);
+            var id = CashierOrder(peer.Front.State, Ids.Borscht, Ids.Caesar);
             peer.Front.State.OpenOnScreen(id);
             var shown = peer.Press("Гость Galrara", id, "phone: +79991234567\n1\n100\n\n0\n");
             Assert.Contains("Анна", shown);
@@ -164,7 +163,7 @@ namespace Velnoren.Iiko.Tests
         {
             using var front = new Front();
             front.EnableWaiter();
-            var id = CashierOrder(front.State);
+            var id = CashierOrder(front.State, Ids.Borscht, Ids.Caesar);
             front.State.AddDiscount(id, Ids.Bonus, 100);
             front.State.Bill(id);
             var lines = front.Ok("plugin.logs", new { lines = 20 })["lines"].Values<string>();

@@ -1,6 +1,7 @@
 /*
  * The rules the order jobs rest on: repeats and refusals of the order handlers on the stand-in
- * till, the storno journal, the bonus discount guard and the keyed locks.
+ * till, the storno journal, the bonus discount guard, the keyed locks and the loyalty and shift
+ * reporters.
  */
 using System;
 using System.Collections.Generic;
@@ -217,6 +218,36 @@ namespace Velnoren.Iiko.Tests
             inner.Dispose();
             Assert.False(Task.Run(() => locks.Acquire("k").Dispose()).Wait(TimeSpan.FromMilliseconds(200)));
             outer.Dispose();
+        }
+    }
+
+    public sealed class ReporterTests
+    {
+        [Fact]
+        public void APartialKioskStornoIsReportedAsPartWhateverItsOwnChangeSays()
+        {
+            var sent = new List<JObject>();
+            var reporter = new LoyaltyReporter(null, (name, payload, delivered) => sent.Add(JObject.FromObject(payload)), (l, m, e) => { });
+            var id = Guid.NewGuid();
+            reporter.OnEvent(new LoyaltyOrderEvent { IikoOrderId = id, Amount = 100000, Closed = true, Kiosk = true });
+            reporter.OnEvent(new LoyaltyOrderEvent { IikoOrderId = id, Reverted = true, Change = "added", StornoId = Guid.NewGuid(), Returned = 30000 });
+            Assert.Equal(30000, (long)sent.Single()["returned"]);
+        }
+
+        [Fact]
+        public void AResendWhoseShiftReadFailedIsSentOnTheNextTick()
+        {
+            var sent = 0;
+            var fail = false;
+            using var reporter = new ShiftReporter(() => fail ? throw new InvalidOperationException() : true,
+                (name, payload, key) => sent++, (l, m, e) => { }, TimeSpan.FromHours(1));
+            reporter.Tick();
+            reporter.Resend();
+            fail = true;
+            Assert.Throws<InvalidOperationException>(() => reporter.Tick());
+            fail = false;
+            reporter.Tick();
+            Assert.Equal(2, sent);
         }
     }
 }

@@ -230,7 +230,7 @@ namespace Velnoren.Iiko.Core.Orders
             long returned;
             // Only a storno that states its returned amount can be partial; anything else falls
             // through to a full revert.
-            if (e.Change != "storned" || e.Returned == null) return false;
+            if (change != "storned" || e.Returned == null) return false;
             returned = e.Returned.Value;
             Dictionary<Guid, long> known;
             _partials.TryGetValue(e.IikoOrderId, out known);

@@ -95,7 +95,14 @@ namespace Velnoren.Iiko.Core.Orders
             // The flag is taken before reading, so a Resend that arrives during a slow read stays
             // pending for the next tick.
             var resend = Interlocked.Exchange(ref _resend, 0) == 1;
-            var open = _read();
+            bool? open;
+            // A read that throws puts a taken resend back too.
+            try { open = _read(); }
+            catch
+            {
+                if (resend) Interlocked.Exchange(ref _resend, 1);
+                throw;
+            }
             // A null reading means unknown, so nothing is published and a taken resend is put
             // back. A stop requested during the read also publishes nothing.
             if (open == null || _stop.IsCancellationRequested)

@@ -43,7 +43,7 @@ internal sealed class HostInfo
         }
 
         DateTime startedAt;
-        try { startedAt = Process.GetCurrentProcess().StartTime.ToUniversalTime(); }
+        try { using var process = Process.GetCurrentProcess(); startedAt = process.StartTime.ToUniversalTime(); }
         catch (Exception) { startedAt = DateTime.UtcNow; } // нет прав на справки процесса — лучше так, чем упасть
         return new HostInfo
         {

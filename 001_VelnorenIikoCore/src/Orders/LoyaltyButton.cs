@@ -278,9 +278,9 @@ namespace Velnoren.Iiko.Core.Orders
                 // since the first check.
                 if (_windowBroken)
                 {
-                    // The view opened since the first check is closed, so only the dialogs stay.
-                    try { view.Close(); }
-                    catch (Exception e) { _log(LogLevel.Warning, "guest window not closed", e); }
+                    // A closed controller closes the view it is handed, so only the dialogs stay.
+                    controller.Close();
+                    controller.Start(view);
                     return false;
                 }
 

@@ -124,7 +124,7 @@ namespace Velnoren.Iiko.Core.Orders
         /// The last answer from the service. It stays null until LoadState gets one, and a step
         /// that returns no answer keeps the previous one.
         /// </summary>
-        private LoyaltyOrderFlow.Answer _r;
+        private LoyaltyOrderFlow.Answer _answer;
         /// <summary>
         /// Set by Run and cleared in its finally block. While it is true, Handle drops intents
         /// after the scanner bookkeeping.
@@ -530,7 +530,7 @@ namespace Velnoren.Iiko.Core.Orders
 
                 case GuestAction.Secondary:
                     // Back to the guest only when there is one to go back to.
-                    if (_r?.Guest != null && !offline) _mode = Mode.Guest;
+                    if (_answer?.Guest != null && !offline) _mode = Mode.Guest;
                     return null;
                 default:
                     return null;
@@ -540,7 +540,7 @@ namespace Velnoren.Iiko.Core.Orders
         private Action DecideGuest(GuestIntent i, out string busy)
         {
             busy = "";
-            LoyaltyOrderFlow.Answer r = _r;
+            LoyaltyOrderFlow.Answer r = _answer;
             LoyaltyOrderFlow.Types types = _ops.Types;
             // The spend mode is computed once from the current answer. It decides what keys,
             // Backspace, Clear and Primary mean on this screen.
@@ -753,7 +753,7 @@ namespace Velnoren.Iiko.Core.Orders
         /// </summary>
         private Action CodeWork(bool promo, string code, out string busy)
         {
-            LoyaltyOrderFlow.Answer r = _r;
+            LoyaltyOrderFlow.Answer r = _answer;
             busy = promo ? "Проверяем промокод…" : "Проверяем сертификат…";
             return () => WithCode(r, promo, code);
         }
@@ -936,7 +936,7 @@ namespace Velnoren.Iiko.Core.Orders
             {
                 if (_mode == Mode.Closed) return;
                 if (r == null) { _mode = Mode.Offline; return; }
-                _r = r;
+                _answer = r;
                 // When bonuses are turned off at the venue, the window shows only a notice that
                 // can be closed.
                 if (!r.Ok && r.Code == "disabled")
@@ -966,7 +966,7 @@ namespace Velnoren.Iiko.Core.Orders
                 if (s.Offline) { Success("Телефон сохранён", s.Note ?? "", true); return; }
                 if (s.Done && s.Answer?.Guest != null)
                 {
-                    _r = s.Answer;
+                    _answer = s.Answer;
                     _mode = Mode.Guest;
                     // The phone field, the detach question and the spend state are all cleared,
                     // because the bound guest may be a different one.
@@ -979,7 +979,7 @@ namespace Velnoren.Iiko.Core.Orders
 
                 // A refused bind may still name a guest, and the window stays
                 // where it is with the reason.
-                if (s.Answer?.Guest != null) _r = s.Answer;
+                if (s.Answer?.Guest != null) _answer = s.Answer;
                 SetBanner(s.Note ?? "Гостя не нашли", true);
             }
         }
@@ -1010,13 +1010,13 @@ namespace Velnoren.Iiko.Core.Orders
             {
                 if (_mode == Mode.Closed) return;
                 // A step that returns no answer keeps the previous one.
-                if (s.Answer != null) _r = s.Answer;
+                if (s.Answer != null) _answer = s.Answer;
                 if (reset) ResetSpend();
                 // The spendable amount may have shrunk, so the chosen amount is clamped to it.
                 ClampAmount();
                 if (s.Note != null) SetBanner(s.Note, s.Error);
                 // If the answer no longer carries a guest, the window returns to identification.
-                if (_r?.Guest == null) _mode = Mode.Identify;
+                if (_answer?.Guest == null) _mode = Mode.Identify;
             }
         }
 
@@ -1030,7 +1030,7 @@ namespace Velnoren.Iiko.Core.Orders
             lock (_gate)
             {
                 if (_mode == Mode.Closed) return;
-                if (s.Answer != null) _r = s.Answer;
+                if (s.Answer != null) _answer = s.Answer;
                 ClampAmount();
 
                 // A refused code keeps the entry screen and its text, so it can be corrected.
@@ -1045,7 +1045,7 @@ namespace Velnoren.Iiko.Core.Orders
                 if (s.Note != null) { SetBanner(s.Note, s.Error); return; }
                 // For example, an applied offer of 15000 kopecks adds a 150-rouble discount to the
                 // banner.
-                long taken = _r?.Offer?.Applied ?? 0;
+                long taken = _answer?.Offer?.Applied ?? 0;
                 SetBanner((promo ? "Промокод принят" : "Сертификат принят")
                     + (taken > 0 ? ": скидка Galrara −" + Money(taken) : ""), false);
             }
@@ -1055,12 +1055,12 @@ namespace Velnoren.Iiko.Core.Orders
         {
             LoyaltyOrderFlow.Answer r;
             // The answer is read under the lock because this runs on a background thread.
-            lock (_gate) r = _r;
+            lock (_gate) r = _answer;
             LoyaltyOrderOps.Step s = _ops.SendCode(r);
             lock (_gate)
             {
                 if (_mode == Mode.Closed) return;
-                if (s.Answer != null) _r = s.Answer;
+                if (s.Answer != null) _answer = s.Answer;
                 if (!s.Done) { SetBanner(s.Note ?? "Код не отправить", true); return; }
                 // Switches the spend mode to Code and empties the field for the code the guest
                 // will read out.
@@ -1079,12 +1079,12 @@ namespace Velnoren.Iiko.Core.Orders
                 if (_mode == Mode.Closed) return;
                 // The new answer decides what can be spent next. ResetSpend leaves Code mode and
                 // clears the typed code.
-                if (s.Done) { _r = s.Answer; ResetSpend(); SetBanner("Код верный — можно списать бонусы", false); return; }
+                if (s.Done) { _answer = s.Answer; ResetSpend(); SetBanner("Код верный — можно списать бонусы", false); return; }
                 _code = "";
                 // A wrong code may be typed again; anything else needs a new code.
                 if (!s.WrongCode)
                 {
-                    if (s.Answer != null) _r = s.Answer;
+                    if (s.Answer != null) _answer = s.Answer;
                     _codeSent = false;
                 }
                 SetBanner(s.Note ?? "Код не принят", true);
@@ -1094,7 +1094,7 @@ namespace Velnoren.Iiko.Core.Orders
         private void Apply(long amount)
         {
             LoyaltyOrderFlow.Answer r;
-            lock (_gate) r = _r;
+            lock (_gate) r = _answer;
             if (amount > 0)
             {
                 LoyaltyOrderOps.Step s = _ops.Spend(r, amount);
@@ -1102,7 +1102,7 @@ namespace Velnoren.Iiko.Core.Orders
                 lock (_gate)
                 {
                     if (_mode == Mode.Closed) return;
-                    if (s.Answer != null) _r = s.Answer;
+                    if (s.Answer != null) _answer = s.Answer;
                     // On failure, the amount is clamped to the spendable amount in the new answer
                     // and the reason is shown. The window stays on the guest screen.
                     if (!s.Done) { ClampAmount(); SetBanner(s.Note ?? "Бонусы не списаны", true); return; }
@@ -1125,7 +1125,7 @@ namespace Velnoren.Iiko.Core.Orders
         private void Unbind()
         {
             LoyaltyOrderFlow.Answer r;
-            lock (_gate) r = _r;
+            lock (_gate) r = _answer;
             LoyaltyOrderOps.Step s = _ops.Unbind(r);
             ReadSums();
             lock (_gate)
@@ -1134,7 +1134,7 @@ namespace Velnoren.Iiko.Core.Orders
                 // The detach question is cleared whether the unbind succeeds or not.
                 _confirm = false;
                 if (!s.Done) { SetBanner(s.Note ?? "Гостя не отвязать", true); return; }
-                _r = s.Answer;
+                _answer = s.Answer;
                 Success("Гость отвязан", "Скидки Galrara сняты, гость больше не в заказе", false);
             }
         }
@@ -1192,7 +1192,7 @@ namespace Velnoren.Iiko.Core.Orders
         private void ClampAmount()
         {
             // With no answer, the cap is zero, so any chosen amount is cleared.
-            long cap = _r?.Spendable ?? 0;
+            long cap = _answer?.Spendable ?? 0;
             if (_amount > cap) _amount = cap;
         }
 
@@ -1220,7 +1220,7 @@ namespace Velnoren.Iiko.Core.Orders
         /// </summary>
         private long BonusNow()
         {
-            LoyaltyOrderFlow.Answer r = _r;
+            LoyaltyOrderFlow.Answer r = _answer;
             if (r == null) return 0;
             // Whatever bonus the cheque already carries wins over the amount being chosen.
             if (r.Spent > 0 || _bonusInCheque > 0) return _bonusInCheque;
@@ -1309,9 +1309,9 @@ namespace Velnoren.Iiko.Core.Orders
 
         private string Subtitle()
         {
-            string of = _ops.Order.Number != null ? string.Format("Заказ №{0}", _ops.Order.Number) : "Заказ";
+            string order = _ops.Order.Number != null ? string.Format("Заказ №{0}", _ops.Order.Number) : "Заказ";
             // The order sum is added only after a successful read.
-            return _sumsKnown ? of + " · " + Money(_orderSum) : of;
+            return _sumsKnown ? order + " · " + Money(_orderSum) : order;
         }
 
         private List<GuestTotal> Totals()
@@ -1326,7 +1326,7 @@ namespace Velnoren.Iiko.Core.Orders
                 new GuestTotal { Label = "Бонусами", Value = bonus > 0 ? "−" + Money(bonus) : "—", Accent = bonus > 0 },
                 new GuestTotal { Label = "К оплате", Value = Money(unpaid), Strong = true },
             };
-            double? percent = _r?.Guest?.EarnPercent;
+            double? percent = _answer?.Guest?.EarnPercent;
             // What this check will bring, only while no bonus is spent on it.
             if (_mode == Mode.Guest && percent != null && percent > 0 && bonus == 0 && unpaid > 0)
             {
@@ -1342,7 +1342,7 @@ namespace Velnoren.Iiko.Core.Orders
         {
             bool offline = _mode == Mode.Offline;
             // A guest is already bound: this is a replace, with a way back.
-            bool replace = !offline && _r?.Guest != null;
+            bool replace = !offline && _answer?.Guest != null;
 
             s.Stage = GuestStage.Identify;
             s.Prompt = offline ? "Нет связи с облаком"
@@ -1366,7 +1366,7 @@ namespace Velnoren.Iiko.Core.Orders
 
         private void BuildGuest(GuestScreen s)
         {
-            LoyaltyOrderFlow.Answer r = _r;
+            LoyaltyOrderFlow.Answer r = _answer;
             LoyaltyOrderFlow.GuestInfo g = r.Guest;
             LoyaltyOrderFlow.Types types = _ops.Types;
 

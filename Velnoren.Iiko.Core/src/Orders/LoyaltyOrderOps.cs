@@ -78,8 +78,8 @@ namespace Velnoren.Iiko.Core.Orders
                     return Step.Fail("Нет связи с облаком: QR сейчас не проверить."
                                    + " Можно ввести телефон гостя: бонусы начислятся позже.");
                 // Save returns null on success, or the text to show the cashier.
-                var saved = Save(phone);
-                if (saved != null) return Step.Fail(saved);
+                var error = Save(phone);
+                if (error != null) return Step.Fail(error);
                 return new Step
                 {
                     Done    = true,
@@ -122,8 +122,8 @@ namespace Velnoren.Iiko.Core.Orders
         {
             var phone = scanned ? LoyaltyButton.PhoneFromQr(raw) : raw.Trim();
             if (phone == null) return Step.Fail("Без связи QR не проверить. Введи телефон гостя.");
-            var saved = Save(phone);
-            if (saved != null) return Step.Fail(saved);
+            var error = Save(phone);
+            if (error != null) return Step.Fail(error);
             return new Step
             {
                 Done = true, Offline = true,
@@ -210,9 +210,9 @@ namespace Velnoren.Iiko.Core.Orders
             // code counts as accepted, so the step is Done with an error.
             if (a.Offer != null && a.Offer.Applied > 0)
             {
-                var resale = Order.RemoveBonusDiscount(Types.Offer.Value);
-                if (resale != null)
-                    return new Step { Answer = a, Note = "Код принят, но скидку не пересчитать: " + resale,
+                var error = Order.RemoveBonusDiscount(Types.Offer.Value);
+                if (error != null)
+                    return new Step { Answer = a, Note = "Код принят, но скидку не пересчитать: " + error,
                                       Error = true, Done = true };
             }
             // Errors from ApplyOffer are passed on in the note, but the step stays Done because

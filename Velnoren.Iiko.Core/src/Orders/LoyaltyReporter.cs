@@ -171,12 +171,12 @@ namespace Velnoren.Iiko.Core.Orders
             // _purchases.
             Send("loyalty.purchase", payload, string.Format("P {0} {1}", e.IikoOrderId,
                 e.Amount.ToString(CultureInfo.InvariantCulture)));
-            object words;
-            object offers;
+            object bonus;
+            object offer;
             // The discount parts appear in the log only when the payload received them above.
             _log(LogLevel.Information, string.Format("loyalty purchase reported: order #{0}, {1}", e.Number, e.Amount)
-                + (payload.TryGetValue("discount", out words) ? string.Format(", bonus discount {0}", words) : "")
-                + (payload.TryGetValue("offerDiscount", out offers) ? string.Format(", offer discount {0}", offers) : ""), null);
+                + (payload.TryGetValue("discount", out bonus) ? string.Format(", bonus discount {0}", bonus) : "")
+                + (payload.TryGetValue("offerDiscount", out offer) ? string.Format(", offer discount {0}", offer) : ""), null);
         }
 
         /// <summary>

@@ -78,9 +78,9 @@ namespace Velnoren.Iiko.Core.Orders
                     "Заказ " + req.ExternalNumber + " удалён на кассе", false, null);
             using (_locks.Acquire(IdKey(existing.Id)))
             {
-                // gift is true whenever the request carries any prepayment.
-                var gift = req.Prepayments.Count > 0;
-                if (existing.Status == TillOrderStatus.Open && gift)
+                // prepaid is true whenever the request carries any prepayment.
+                var prepaid = req.Prepayments.Count > 0;
+                if (existing.Status == TillOrderStatus.Open && prepaid)
                 {
                     _log(LogLevel.Information, string.Format("order {0} already on till as #{1}, paying prepayments again", req.ExternalNumber, existing.Number), null);
                     // Checked skips verification here because prepayments are present, so a total
@@ -88,7 +88,7 @@ namespace Velnoren.Iiko.Core.Orders
                     return Checked(req, _orders.Pay(existing.Id, req.Prepayments));
                 }
                 // A closed order without the requested prepayments was closed some other way.
-                if (existing.Status == TillOrderStatus.Closed && gift && !HasPayments(existing, req.Prepayments))
+                if (existing.Status == TillOrderStatus.Closed && prepaid && !HasPayments(existing, req.Prepayments))
                     throw ClosedOtherwise(req.ExternalNumber);
                 // Every other case, such as an open order without prepayments or a closed one that
                 // carries them, is answered with the order as it stands.

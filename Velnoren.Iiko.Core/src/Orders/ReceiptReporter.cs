@@ -88,7 +88,7 @@ namespace Velnoren.Iiko.Core.Orders
             // A blank phone, or one longer than 30 characters, is sent as null.
             var phone = string.IsNullOrWhiteSpace(receipt.Phone) || receipt.Phone.Length > MaxPhone
                 ? null : receipt.Phone;
-            var persumsToSmoothen = settingsNow?.ReceiptSums ?? false;
+            var withSums = settingsNow?.ReceiptSums ?? false;
             // At most 300 lines are sent, while the log still gives the receipt's full line count.
             var orderlines = receipt.Lines.Take(MaxLines);
             var document = new Dictionary<string, object>
@@ -100,13 +100,13 @@ namespace Velnoren.Iiko.Core.Orders
                 ["phone"] = phone
             };
             // Total, stornoOf and per-line sums are included only when ReceiptSums is on.
-            if (persumsToSmoothen)
+            if (withSums)
             {
                 document["total"] = receipt.Total;
                 document["stornoOf"] = receipt.StornoOf;
             }
             if (settingsNow?.ReceiptCashier == true) document["cashier"] = CashierOf(receipt.Cashier);
-            document["lines"] = persumsToSmoothen ? orderlines
+            document["lines"] = withSums ? orderlines
                 .Select(l => (object)new { productId = l.ProductId, sizeId = l.SizeId, amount = l.Amount, sum = l.Sum }).ToList()
                 : orderlines.Select(l => (object)new { productId = l.ProductId, sizeId = l.SizeId, amount = l.Amount }).ToList();
             this._publish("till.receipt", document);

@@ -34,7 +34,7 @@ namespace Velnoren.Iiko.Core.Orders
         private readonly Func<string, object, TimeSpan, JObject> _request;
         private readonly Action<LogLevel, string, Exception> _log;
 
-        // request(wavelet, payload, timeout) asks the cloud gateway and
+        // request(name, payload, timeout) asks the cloud gateway and
         // throws GatewayRequestException when the gateway refused: the
         // message is the gateway's own, already worded for the cashier.
         public RefundButton(Func<string, object, TimeSpan, JObject> request, Action<LogLevel, string, Exception> log)

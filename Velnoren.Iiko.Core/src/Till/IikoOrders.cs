@@ -314,7 +314,7 @@ namespace Velnoren.Iiko.Core.Till
             // Per-product limits from the templated modifier parameters; a null list becomes empty
             // and null entries are skipped. The group and product ids stay null where the
             // parameter lacks them.
-            var sizeRestrictions = (Ops.TryGetTemplatedModifiersParamsByProduct(product)
+            var productParams = (Ops.TryGetTemplatedModifiersParamsByProduct(product)
                     ?? Array.Empty<ITemplatedModifierParams>())
                 .Where(p => p != null)
                 .Select(p => new TemplatedParam
@@ -327,14 +327,14 @@ namespace Velnoren.Iiko.Core.Till
                 })
                 .ToList();
             // Combines the common and splittable group schemas, the product ids of the common
-            // simple modifiers and the size restrictions into one schema; entries without a
+            // simple modifiers and the per-product limits into one schema; entries without a
             // product are dropped.
             return CompoundModifiers.Schema(
                 GroupSchemas(Ops.GetCommonGroupModifiers(template, null)),
                 GroupSchemas(Ops.GetSplittableGroupModifiers(template, null)),
                 Ops.GetCommonSimpleModifiers(template, null)
                     .Where(s => s?.Product != null).Select(s => s.Product.Id),
-                sizeRestrictions);
+                productParams);
         }
 
         /// <summary>

@@ -862,12 +862,12 @@ namespace Velnoren.Iiko.Core.Till
                         SumWithoutBonus = typeId =>
                         {
                             var current = Fresh(order);
-                            var f = Money.FromTill(current.ResultSum);
+                            var resultSum = Money.FromTill(current.ResultSum);
                             // The result sum plus what this discount type already took off gives
                             // the sum before the bonus; with no type it is the plain result sum.
                             // Example: a result of 900 after 100 of type T gives FromTill(900)
                             // plus the converted 100 for T, and FromTill(900) for null.
-                            return typeId is null ? f : f + DiscountOfType(current, typeId.Value);
+                            return typeId is null ? resultSum : resultSum + DiscountOfType(current, typeId.Value);
                         },
                         BonusDiscount = typeId => DiscountOfType(Fresh(order), typeId),
                         ApplyBonusDiscount = (typeId, sum) => ApplyBonusDiscount(ops, Fresh(order), typeId, sum),
@@ -926,8 +926,8 @@ namespace Velnoren.Iiko.Core.Till
                 SumWithoutBonus = typeId =>
                 {
                     var current = PluginContext.Operations.GetOrderById(orderId);
-                    var f = Money.FromTill(current.ResultSum);
-                    return typeId is null ? f : f + DiscountOfType(current, typeId.Value);
+                    var resultSum = Money.FromTill(current.ResultSum);
+                    return typeId is null ? resultSum : resultSum + DiscountOfType(current, typeId.Value);
                 },
                 BonusDiscount = typeId => DiscountOfType(PluginContext.Operations.GetOrderById(orderId), typeId),
                 ApplyBonusDiscount = (typeId, sum) => TryEditDetached(orderId, $"bonus discount not applied to order {orderId}", (operations, order, session) =>
@@ -2167,7 +2167,7 @@ namespace Velnoren.Iiko.Core.Till
                 stop[(kv.Key.Product.Id, kv.Key.ProductSize?.Id)] = (StopAmount(kv.Value.Item1), kv.Value.Item2);
             }
 
-            var skipped = new StockApplyResult();
+            var result = new StockApplyResult();
             // Entries given an amount here, reported back with what iiko stored for them.
             var touched = new HashSet<(Guid product, Guid? size)>();
             foreach (var target in items)
@@ -2186,7 +2186,7 @@ namespace Velnoren.Iiko.Core.Till
                 // as it is.
                 if (StockGuard.ChangedByCashier(target, known, existing.amount, existing.at, snapshotAt))
                 {
-                    skipped.Skipped.Add(new StockSkip { ProductId = target.ProductId, SizeId = target.SizeId, Reason = "changed_by_cashier" });
+                    result.Skipped.Add(new StockSkip { ProductId = target.ProductId, SizeId = target.SizeId, Reason = "changed_by_cashier" });
                     continue;
                 }
 
@@ -2196,7 +2196,7 @@ namespace Velnoren.Iiko.Core.Till
                 // unknown_product.
                 if (product is null || (target.SizeId is not null && size is null))
                 {
-                    skipped.Skipped.Add(new StockSkip { ProductId = target.ProductId, SizeId = target.SizeId, Reason = "unknown_product" });
+                    result.Skipped.Add(new StockSkip { ProductId = target.ProductId, SizeId = target.SizeId, Reason = "unknown_product" });
                     continue;
                 }
 
@@ -2234,7 +2234,7 @@ namespace Velnoren.Iiko.Core.Till
                 // entry no longer on the stop list does not appear.
                 if (touched.Contains(key))
                 {
-                    skipped.Written.Add(new StockItem
+                    result.Written.Add(new StockItem
                     {
                         ProductId = key.Item1,
                         SizeId = key.Item2,
@@ -2245,7 +2245,7 @@ namespace Velnoren.Iiko.Core.Till
             }
 
             // The result carries both the skipped entries and the written ones.
-            return skipped;
+            return result;
         }
 
         public void Notify(string level, string text)

@@ -240,9 +240,9 @@ namespace Velnoren.Iiko.Core.Till
                 if (type == null || shares == null) continue;
                 foreach (var share in shares)
                 {
-                    if (!byItem.TryGetValue(share.Key, out var byMode))
-                        byItem[share.Key] = byMode = new Dictionary<Guid, decimal>();
-                    byMode[type.Value] = (byMode.TryGetValue(type.Value, out var s) ? s : 0) + Math.Abs(share.Value);
+                    if (!byItem.TryGetValue(share.Key, out var byType))
+                        byItem[share.Key] = byType = new Dictionary<Guid, decimal>();
+                    byType[type.Value] = (byType.TryGetValue(type.Value, out var s) ? s : 0) + Math.Abs(share.Value);
                 }
             }
 
@@ -325,8 +325,8 @@ namespace Velnoren.Iiko.Core.Till
             var sums = new Dictionary<Guid, decimal>();
             foreach (var id in ids)
             {
-                if (!byItem.TryGetValue(id, out var byMode)) continue;
-                foreach (var share in byMode)
+                if (!byItem.TryGetValue(id, out var byType)) continue;
+                foreach (var share in byType)
                     sums[share.Key] = (sums.TryGetValue(share.Key, out var s) ? s : 0) + share.Value;
             }
             return sums.ToDictionary(t => t.Key, t => Money.FromTill(t.Value));

@@ -41,7 +41,7 @@ namespace Velnoren.Iiko.Core.Till
         /// <summary>Сводит строки по товару и размеру, пропуская пустые; порядок первого появления сохраняется.</summary>
         public static List<TillReceiptLine> Sum(IEnumerable<TillReceiptLine> items)
         {
-            var listok = new List<TillReceiptLine>();
+            var result = new List<TillReceiptLine>();
             var index = new Dictionary<(Guid, Guid?), TillReceiptLine>();
             foreach (var line in items)
             {
@@ -69,10 +69,10 @@ namespace Velnoren.Iiko.Core.Till
                         Sum = line.Sum,
                     };
                     index[(line.ProductId, line.SizeId)] = copy;
-                    listok.Add(copy);
+                    result.Add(copy);
                 }
             }
-            return listok;
+            return result;
         }
     }
 }

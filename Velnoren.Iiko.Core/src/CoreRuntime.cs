@@ -603,8 +603,7 @@ namespace Velnoren.Iiko.Core
                     return Done(new { });
                 case "plugin.update":
                 {
-                    var coreUpdate = (string)request.Payload["version"];
-                    var started = _host.RequestCoreUpdate(coreUpdate, out var refusal);
+                    var started = _host.RequestCoreUpdate((string)request.Payload["version"], out var refusal);
                     // The refusal reason goes into the answer only when the host declined; an
                     // accepted update answers with just accepted: true.
                     return Done(started ? (object)new { accepted = started } : new { accepted = started, reason = refusal });

@@ -517,8 +517,7 @@ namespace Velnoren.Iiko.Core.Orders
                     // For example, a field of 9161234567 is sent as "+79161234567".
                     string digits = "+7" + _phone;
                     busy = offline ? "Сохраняем телефон…" : "Ищем гостя…";
-                    // The cast gives both lambdas of the conditional a common type.
-                    return offline ? (Action)(() => SaveOffline(digits, false)) : () => Bind(digits, false);
+                    return offline ? () => SaveOffline(digits, false) : () => Bind(digits, false);
 
                 case GuestAction.Scan:
                     string raw = i.Text;
@@ -526,7 +525,7 @@ namespace Velnoren.Iiko.Core.Orders
                     busy = offline ? "Сохраняем телефон…" : "Проверяем QR…";
                     // Scanned text is passed on exactly as received, and scanned is true so the
                     // order operations can treat it as a QR payload.
-                    return offline ? (Action)(() => SaveOffline(raw, true)) : () => Bind(raw, true);
+                    return offline ? () => SaveOffline(raw, true) : () => Bind(raw, true);
 
                 case GuestAction.Secondary:
                     // Back to the guest only when there is one to go back to.

@@ -287,7 +287,7 @@ namespace Velnoren.Iiko.Core.Orders
 
 		private Answer Spend(OrderEditClick click, LoyaltyOrderOps ops, Answer r)
 		{
-			var amount = click.Ui.AskAmount("Списать бонусы", "Бонусов " + Rub(r.Guest.Balance) + ". Можно списать до " + Rub(r.Spendable), (decimal)r.Spendable / 100m);
+			var amount = click.Ui.AskAmount("Списать бонусы", "Бонусов " + Rub(r.Guest.Balance) + ". Можно списать до " + Rub(r.Spendable), r.Spendable / 100m);
 			if (amount == null) return r;
 			// Roubles typed by the cashier become kopeks rounded away from zero: 12.345 becomes
 			// 1234.5 and then 1235.

@@ -422,7 +422,7 @@ namespace Velnoren.Iiko.Core.Orders
             {
                 // At most the first 300 lines are sent, each cut down to product, size, amount and
                 // sum.
-                return ((IEnumerable<TillReceiptLine>)Order.Lines())
+                return Order.Lines()
                     .Take(300)
                     .Select(l => (object)new
                     {

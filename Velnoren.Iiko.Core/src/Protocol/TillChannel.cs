@@ -411,7 +411,7 @@ internal sealed class TillChannel : IDisposable
                 // payload.
                 response = result.Error == null
                     ? new ResponseOk(request.Id, result.Payload ?? new object())
-                    : (object)new ResponseError(request.Id, result.Error);
+                    : new ResponseError(request.Id, result.Error);
             }
             catch (Exception e)
             {

@@ -769,7 +769,7 @@ namespace Velnoren.Iiko.Core.Till
             var taxations = StornoTaxations();
             for (var step = 0; ; step++)
             {
-                var taxation = taxations.Count > 0 ? taxations[step] : (TaxationSystem?)null;
+                var taxation = taxations.Count > 0 ? taxations[step] : null;
                 try
                 {
                     // The kiosk payment guard expects a return for this order only while the

@@ -254,7 +254,7 @@ namespace Velnoren.Iiko.Core
             _receipts = new ReceiptReporter(host.DataDirectory,
                 (name, payload) => _channel.Publish(name, payload, null), host.Log,
                 // Read at every send, so the current settings decide what goes out.
-                () => _settings, 5000);
+                () => _settings, ReceiptReporter.Keep);
             // Each hook returns a disposable, and Dispose releases them all together.
             _subscriptions = new Disposables(
                 // Stock changes only wake the worker; reading is deferred to it, so a cart
@@ -519,7 +519,7 @@ namespace Velnoren.Iiko.Core
                 // till's total as kept plus dropped.
                 var tables = TillTables.ForDictionaries(_till.ReadTables(), out var dropped);
                 if (dropped > 0)
-                    _host.Log(LogLevel.Warning, $"till has {tables.Count + dropped} tables, only the first 500 go to the gateway");
+                    _host.Log(LogLevel.Warning, $"till has {tables.Count + dropped} tables, only the first {TillTables.MaxSent} go to the gateway");
                 return tables;
             }
             catch (Exception e)

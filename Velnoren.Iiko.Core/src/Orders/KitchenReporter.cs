@@ -359,7 +359,7 @@ namespace Velnoren.Iiko.Core.Orders
             }
 
             // Remembered for the next read: the orders not yet served now.
-            _live = new HashSet<Guid>(board.Orders.Where(o => o.Status != "served").Select(o => o.IikoOrderId));
+            _live = new HashSet<Guid>(board.Orders.Where(o => o.Status != KitchenOrderProgress.Served).Select(o => o.IikoOrderId));
 
             // Past the window a finished order is forgotten.
             foreach (var id in _servedSeen

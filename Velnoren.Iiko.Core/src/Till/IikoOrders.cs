@@ -887,7 +887,7 @@ namespace Velnoren.Iiko.Core.Till
             // A type bound to the kiosk payment system, or whose system key equals the kiosk key,
             // is added as not processed; any other type throws needs_human with diagnostics,
             // showing "?" where a value could not be read.
-            if (bound.GetValueOrDefault() || string.Equals(systemKey, "veya-kiosk", StringComparison.OrdinalIgnoreCase))
+            if (bound.GetValueOrDefault() || string.Equals(systemKey, KioskPaymentSystem.Key, StringComparison.OrdinalIgnoreCase))
                 return false;
             throw new TillOperationException("payment_type_not_payable", "needs_human",
                 $"Тип оплаты «{type.Name}» нельзя провести из плагина: в iikoOffice заведите внешний тип оплаты с платёжной системой «Veya киоск» и выберите его в настройке точки «тип оплаты киоска» "
@@ -914,7 +914,7 @@ namespace Velnoren.Iiko.Core.Till
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static IReadOnlyList<IPaymentType> ActivePaymentTypesOfKioskSystem()
-            => Ops.GetActivePaymentTypes("veya-kiosk");
+            => Ops.GetActivePaymentTypes(KioskPaymentSystem.Key);
 
         private static string PaymentSystemKey(IPaymentType type)
         {

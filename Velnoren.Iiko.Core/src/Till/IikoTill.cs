@@ -782,7 +782,7 @@ namespace Velnoren.Iiko.Core.Till
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static IReadOnlyList<IPaymentType> ActivePaymentTypes()
-            => PluginContext.Operations.GetActivePaymentTypes("veya-kiosk");
+            => PluginContext.Operations.GetActivePaymentTypes(KioskPaymentSystem.Key);
 
         /// <summary>
         /// Out of line so that a missing RegisterPaymentSystem fails inside RegisterKioskPayments'

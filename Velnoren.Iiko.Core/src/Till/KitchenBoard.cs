@@ -90,7 +90,7 @@ namespace Velnoren.Iiko.Core.Till
         /// <summary>Не больше <see cref="MaxOrders"/> заказов: закрытые отбрасываются
         /// первыми, результат — по номеру.</summary>
         public static List<KitchenOrderProgress> Cap(IEnumerable<KitchenOrderProgress> orders) =>
-            orders.OrderBy(o => o.Status == "served" ? 1 : 0).ThenBy(o => o.Number)
+            orders.OrderBy(o => o.Status == KitchenOrderProgress.Served ? 1 : 0).ThenBy(o => o.Number)
                 .Take(MaxOrders).OrderBy(o => o.Number).ThenBy(o => o.IikoOrderId).ToList();
 
         /// <summary>
@@ -185,11 +185,11 @@ namespace Velnoren.Iiko.Core.Till
                 string status; List<KitchenOrderProgress> list = result;
                 // The least advanced part sets the status, so one cooking part makes the whole
                 // order cooking even if its other parts are served.
-                if (o.AnyCooking) status = "cooking";
-                else if (o.AnyReady) status = "ready";
+                if (o.AnyCooking) status = KitchenOrderProgress.Cooking;
+                else if (o.AnyReady) status = KitchenOrderProgress.Ready;
                 else
                 {
-                    status = "served";
+                    status = KitchenOrderProgress.Served;
                     // A served order with no recent close goes to the unmarked list, not the main
                     // one, judged by the same window as the board.
                     if (ServedMark(o.Number, o.Live, now) == null) list = unmarked;

@@ -487,7 +487,7 @@ namespace Velnoren.Iiko.Core.Waiter
             {
                 // Blank names are sent as null; others are trimmed and clipped to 200 through
                 // WaiterOrders.Clip.
-                var name = string.IsNullOrWhiteSpace(createdBy) ? null : WaiterOrders.Clip(createdBy.Trim(), 200);
+                var name = string.IsNullOrWhiteSpace(createdBy) ? null : WaiterOrders.Clip(createdBy.Trim(), WaiterOrders.MaxName);
                 response = _request("waiter.pair.start", new { createdBy = name }, RequestTimeout);
             }
             catch (Exception e)

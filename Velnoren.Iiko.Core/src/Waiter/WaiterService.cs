@@ -590,7 +590,7 @@ namespace Velnoren.Iiko.Core.Waiter
                 if (phone.Type == JTokenType.String)
                 {
                     var text = ((string)phone).Trim();
-                    if (text.Length > 30) { bad = "guestPhone длиннее " + 30; return false; }
+                    if (text.Length > WaiterOrders.MaxPhone) { bad = "guestPhone длиннее " + WaiterOrders.MaxPhone; return false; }
                     request.Phone = text.Length == 0 ? null : text;
                 }
                 else if (phone.Type != JTokenType.Null) { bad = "guestPhone: строка или null"; return false; }

@@ -15,7 +15,7 @@ namespace Velnoren.Iiko.Core.Waiter
     /// <summary>What the admin shows for a failed Waiter call, and why. The Waiter library throws
     /// types — EntityModifiedException, EntityAlreadyInUseException (with a lockedTerminalName),
     /// PermissionDeniedException, UserPersonalSessionNotOpenedException — that a phone must hear as
-    /// the same codes a human sees, told the same way (И: 1.3).</summary>
+    /// the same codes a human sees, told the same way.</summary>
     internal static class WaiterErrors
     {
         /// <summary>Walks the inner exceptions and classifies the first one the Waiter library is

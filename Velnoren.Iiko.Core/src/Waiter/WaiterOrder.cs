@@ -26,7 +26,7 @@ namespace Velnoren.Iiko.Core.Waiter
         /// <summary>The waiter-facing number, like on the chit and the screen.</summary>
         public int Number { get; set; }
 
-        /// <summary>Open or preliminarily closed (preliminary rounds exist: И: 1.3). Unknown states
+        /// <summary>Open or preliminarily closed (preliminary rounds exist). Unknown states
         /// are reported as open — never guessed.</summary>
         public string Status { get; set; } = "open";
 
@@ -210,7 +210,7 @@ namespace Velnoren.Iiko.Core.Waiter
 
         public string GuestPhone { get; set; }
 
-        /// <summary>Preliminary is open too (И: 1.3). Anything else — closed, deleted, committed —
+        /// <summary>Preliminary is open too. Anything else — closed, deleted, committed —
         /// can be neither edited nor paid.</summary>
         public bool IsOpen => Status == WaiterOrderStatus.Open || Status == WaiterOrderStatus.Bill;
 

@@ -11,7 +11,7 @@ using System.Linq;
 namespace Velnoren.Iiko.Core.Waiter
 {
     /// <summary>The order as the admin shows it, with an OPAQUE iiko id instead of an invented one
-    /// (И: 1.3) — the number is the only handle a human dictates. v1.0.20: the order's discount
+    /// — the number is the only handle a human dictates. v1.0.20: the order's discount
     /// display for an order the Core can act on.</summary>
     internal static class WaiterOrders
     {
@@ -153,7 +153,7 @@ namespace Velnoren.Iiko.Core.Waiter
             => status == WaiterOrderStatus.Bill ? "bill" : "open";
 
         /// <summary>Server-side clipping: strings arrive from the iiko plane and go out to the
-        /// wi-fi client at the level a phone can show (И: 1.3).</summary>
+        /// wi-fi client at the level a phone can show.</summary>
         internal static string? Clip(string? text, int max)
             => text is not null && text.Length > max ? text.Substring(0, max) : text;
     }
